@@ -97,7 +97,7 @@ namespace ValheimCuisine
                 // every frame.
                 conversionReloadPending = false;
                 ValheimCuisineLogger.LogInfo("[Config] Applying conversion changes...");
-                ConversionsZNetScene_AwakePost_Patch.ReapplyConversions(ZNetScene.instance, forceReload: true);
+                ConversionsZNetScene_AwakePost_Patch.ReapplyConversions(ZNetScene.instance, updateWorldInstances: true);
                 if (Player.m_localPlayer != null)
                 {
                     Player.m_localPlayer.Message(MessageType.Center, "Valheim Cuisine: Conversions reloaded!");
@@ -153,7 +153,7 @@ namespace ValheimCuisine
                 if (ZNetScene.instance != null)
                 {
                     ValheimCuisineLogger.LogInfo("[Config] Reloading conversions due to config change...");
-                    ConversionsZNetScene_AwakePost_Patch.ReapplyConversions(ZNetScene.instance, forceReload: true);
+                    ConversionsZNetScene_AwakePost_Patch.ReapplyConversions(ZNetScene.instance, updateWorldInstances: true);
                     
                     // Notify player
                     if (Player.m_localPlayer != null)
@@ -256,24 +256,24 @@ namespace ValheimCuisine
         /// Tags the description with its sync state and registers the entry with ConfigSync.
         /// Passing false keeps the value local to each client.
         /// </summary>
-        private ConfigEntry<T> config<T>(string group, string name, T value, ConfigDescription description, bool synchronizedSetting = true)
+        private ConfigEntry<T> config<T>(string group, string name, T value, ConfigDescription description, bool synced = true)
         {
             ConfigDescription extendedDescription =
                 new ConfigDescription(
                     description.Description +
-                    (synchronizedSetting ? " [Synced with Server]" : " [Not Synced with Server]"),
+                    (synced ? " [Synced with Server]" : " [Not Synced with Server]"),
                     description.AcceptableValues, description.Tags);
             ConfigEntry<T> configEntry = Config.Bind(group, name, value, extendedDescription);
 
             SyncedConfigEntry<T> syncedConfigEntry = ConfigSync.AddConfigEntry(configEntry);
-            syncedConfigEntry.SynchronizedConfig = synchronizedSetting;
+            syncedConfigEntry.SynchronizedConfig = synced;
 
             return configEntry;
         }
 
-        private ConfigEntry<T> config<T>(string group, string name, T value, string description, bool synchronizedSetting = true)
+        private ConfigEntry<T> config<T>(string group, string name, T value, string description, bool synced = true)
         {
-            return config(group, name, value, new ConfigDescription(description), synchronizedSetting);
+            return config(group, name, value, new ConfigDescription(description), synced);
         }
     }
 

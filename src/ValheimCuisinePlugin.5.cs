@@ -6,11 +6,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using BepInEx.Configuration;
-using TMPro;
-using BepInEx.Bootstrap;
-using UnityEngine.UI;
-using SoftReferenceableAssets;
-using UnityEngine.Events;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -761,11 +756,11 @@ namespace ValheimCuisine
             public float CookTime { get; set; }
             public int ProducedItems { get; set; }
 
-            public ConversionData(string toItem, float cookTime = 0f, int producedItems = 0)
+            public ConversionData(string outputName, float conversionTime = 0f, int amount = 0)
             {
-                ToItem = toItem;
-                CookTime = cookTime;
-                ProducedItems = producedItems;
+                ToItem = outputName;
+                CookTime = conversionTime;
+                ProducedItems = amount;
             }
         }
 

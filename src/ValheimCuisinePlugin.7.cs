@@ -6,7 +6,6 @@ using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using SoftReferenceableAssets.Features;
 
 namespace ValheimCuisine;
 

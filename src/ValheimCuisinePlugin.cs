@@ -585,5 +585,115 @@ namespace ValheimCuisine
         #region ConfigOptions
         private static ConfigEntry<Toggle> _serverConfigLocked = null!;
         #endregion
+
+        private void Awake()
+        {
+            LocalizationManager.Localizer.Load();
+
+            _serverConfigLocked = config("1 - General", "Lock Configuration", Toggle.On,
+                "If on, the configuration is locked and can be changed by server admins only.");
+            _ = ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
+
+            BindGodDraughtsConfig();
+            ConfigureConversions();
+
+            greydwarfDropChance = config("Greydwarf Mushroom Drops", "Greydwarf Drop Chance", 25f,
+                new ConfigDescription("Chance (0-100) that a Greydwarf drops blue mushrooms at night.", new AcceptableValueRange<float>(0f, 100f)));
+            greydwarfDropMin = config("Greydwarf Mushroom Drops", "Greydwarf Drop Min", 1, "Minimum blue mushrooms dropped by a Greydwarf.");
+            greydwarfDropMax = config("Greydwarf Mushroom Drops", "Greydwarf Drop Max", 2, "Maximum blue mushrooms dropped by a Greydwarf.");
+            greydwarfEliteDropChance = config("Greydwarf Mushroom Drops", "Greydwarf Brute Drop Chance", 50f,
+                new ConfigDescription("Chance (0-100) that a Greydwarf Brute drops blue mushrooms at night.", new AcceptableValueRange<float>(0f, 100f)));
+            greydwarfEliteDropMin = config("Greydwarf Mushroom Drops", "Greydwarf Brute Drop Min", 1, "Minimum blue mushrooms dropped by a Greydwarf Brute.");
+            greydwarfEliteDropMax = config("Greydwarf Mushroom Drops", "Greydwarf Brute Drop Max", 3, "Maximum blue mushrooms dropped by a Greydwarf Brute.");
+            greydwarfShamanDropChance = config("Greydwarf Mushroom Drops", "Greydwarf Shaman Drop Chance", 50f,
+                new ConfigDescription("Chance (0-100) that a Greydwarf Shaman drops blue mushrooms at night.", new AcceptableValueRange<float>(0f, 100f)));
+            greydwarfShamanDropMin = config("Greydwarf Mushroom Drops", "Greydwarf Shaman Drop Min", 1, "Minimum blue mushrooms dropped by a Greydwarf Shaman.");
+            greydwarfShamanDropMax = config("Greydwarf Mushroom Drops", "Greydwarf Shaman Drop Max", 3, "Maximum blue mushrooms dropped by a Greydwarf Shaman.");
+
+            GroaElixirHealthOnKill = config("Groa Elixir", "Groa Elixir Health On Kill", 10f, "Health restored for each kill while the Groa elixir is active.");
+            FulingStaffEitrReduction = config("Fuling Gutfire Brew", "Staff Eitr Reduction", 15f,
+                new ConfigDescription("Percentage of eitr cost reduction for staff attacks (0-100)", new AcceptableValueRange<float>(0f, 100f)));
+            FulingInfusionEitrBonus = config("Fuling Infusion", "Eitr Bonus", 50f, "Maximum eitr added while the Fuling Infusion is active.");
+
+            BerserkRoarActivationKey = config("Hamask Berserker Roar", "Roar Key", KeyCode.G, "Key that triggers the Hamask roar while the elixir is active.", false);
+            BerserkRoarCooldown = config("Hamask Berserker Roar", "Cooldown", 300f, "Seconds before the roar can be used again.");
+            BerserkRoarBoostDuration = config("Hamask Berserker Roar", "Boost Duration", 30f, "Seconds the roar's damage boost lasts.");
+            BerserkRoarStaggerRadius = config("Hamask Berserker Roar", "Stagger Radius", 8f, "Radius in which enemies are staggered by the roar.");
+            BerserkRoarStaggerDuration = config("Hamask Berserker Roar", "Stagger Duration", 3f, "Seconds the stagger debuff lasts.");
+            BerserkRoarTauntRadius = config("Hamask Berserker Roar", "Taunt Radius", 20f, "Radius in which enemies are taunted by the roar.");
+            BerserkRoarMissingHealthDamagePercent = config("Hamask Berserker Roar", "Missing Health Damage Percent", 50f, "Percent of missing health added as damage while the elixir is active.");
+            BerserkRoarAdrenalineBonusPercent = config("Hamask Berserker Roar", "Adrenaline Bonus Percent", 50f, "Percent adrenaline gain bonus during the boost.");
+            BerserkRoarKillHealAmount = config("Hamask Berserker Roar", "Kill Heal Amount", 10f, "Health restored for each kill while the elixir is active.");
+            BerserkRoarStaminaReductionPercent = config("Hamask Berserker Roar", "Stamina Reduction Percent", 25f, "Percent less attack stamina used during the boost.");
+
+            SvalinnAuraEnabled = config("Svalinn Shield Aura", "Enabled", true, "Damage nearby enemies while the Svalinn shield holds.");
+            SvalinnAuraRadius = config("Svalinn Shield Aura", "Radius", 5f, "Aura radius.");
+            SvalinnAuraMinDamage = config("Svalinn Shield Aura", "Min Damage", 5f, "Minimum damage per tick.");
+            SvalinnAuraMaxDamage = config("Svalinn Shield Aura", "Max Damage", 10f, "Maximum damage per tick.");
+            SvalinnAuraSkillScalingPercent = config("Svalinn Shield Aura", "Skill Scaling Percent", 50f, "Damage scaling by Elemental Magic skill, in percent at level 100.");
+            ShamanAuraEnabled = config("Fuling Shield Aura", "Enabled", true, "Damage nearby enemies while the Fuling shield holds.");
+            ShamanAuraRadius = config("Fuling Shield Aura", "Radius", 5f, "Aura radius.");
+            ShamanAuraMinDamage = config("Fuling Shield Aura", "Min Damage", 3f, "Minimum damage per tick.");
+            ShamanAuraMaxDamage = config("Fuling Shield Aura", "Max Damage", 8f, "Maximum damage per tick.");
+            ShamanAuraSkillScalingPercent = config("Fuling Shield Aura", "Skill Scaling Percent", 50f, "Damage scaling by Elemental Magic skill, in percent at level 100.");
+
+            CooldownDuration = config("Lox Milking", "Cooldown Duration", 1800f, "Seconds before a Lox can be milked again.");
+            MilkAmount = config("Lox Milking", "Milk Amount", 5, "Milk given per milking.");
+            RequireBreeding = config("Lox Milking", "Require Breeding", true, "If on, a Lox gives milk only after it has been pregnant.");
+            MilkingKey = config("Lox Milking", "Milking Key", new KeyboardShortcut(KeyCode.E, KeyCode.LeftShift),
+                new ConfigDescription("Shortcut to milk a tamed Lox while holding the milking bucket.", new AcceptableShortcuts()), false);
+
+            SmokehouseNoOvercookPrefabs = config("Cooking Stations", "No Overcook Prefabs", "VC_SmokehouseWood,VC_SmokehouseStone,VC_DryingHook,VC_DryingRack",
+                "Comma-separated cooking station prefabs whose food never burns.");
+            SmokehouseMultiFuelPrefabs = config("Cooking Stations", "Multi Fuel Prefabs", "VC_SmokehouseWood,VC_SmokehouseStone",
+                "Comma-separated cooking station prefabs that accept any of the allowed fuels.");
+            SmokehouseAllowedFuels = config("Cooking Stations", "Allowed Fuels", "Wood,FineWood,RoundLog,ElderBark,YggdrasilWood",
+                "Comma-separated fuel item prefabs accepted by the multi-fuel stations.");
+            PassiveCookingPrefabs = config("Cooking Stations", "Passive Cooking Prefabs", "VC_DryingHook,VC_DryingRack",
+                "Comma-separated cooking station prefabs that cook without fire or fuel.");
+
+            EnableCreatureBombs = config("Creature Bombs", "Enable Creature Bombs", true, "If on, creature bombs spawn their creatures where they land.");
+            BombSpawnRadius = config("Creature Bombs", "Spawn Radius", 2.5f,
+                new ConfigDescription("Radius of the ring the creatures spawn in.", new AcceptableValueRange<float>(0f, 10f)));
+            BombSpawnRandomRotation = config("Creature Bombs", "Random Rotation", true, "If on, spawned creatures face a random direction.");
+            NiflheimrBombCreatures = config("Creature Bombs", "Niflheimr Bomb Creatures", "Wolf:2:1:2,Fenring:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
+            NiflheimrBombRandomizeLevels = config("Creature Bombs", "Niflheimr Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
+            BloodmoonBombCreatures = config("Creature Bombs", "Bloodmoon Bomb Creatures", "Skeleton:3,Ghost:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
+            BloodmoonBombRandomizeLevels = config("Creature Bombs", "Bloodmoon Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
+            HordeBombCreatures = config("Creature Bombs", "Horde Bomb Creatures", "Greydwarf:4,Greydwarf_Elite:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
+            HordeBombRandomizeLevels = config("Creature Bombs", "Horde Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
+            CustomBombCreatures = config("Creature Bombs", "Custom Bomb Creatures", "Boar:3", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
+            CustomBombRandomizeLevels = config("Creature Bombs", "Custom Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
+
+            GrimpyBoxConversionTime = config("Grimpy's Box", "Conversion Time", 60f, "Seconds between two conversions.");
+            GrimpyBoxConversionItems = config("Grimpy's Box", "Conversion Items", "Copper:20:1,Tin:20:1,Bronze:10:1",
+                "Items Grimpy converts to Ectoplasm, as ItemName:Required:Produced, comma-separated.");
+            GrimpyBoxConversionItems.SettingChanged += (_, _) => ParseGrimpyBoxConversionItems();
+            GrimpyBoxConversionTime.SettingChanged += (_, _) => GrimpyBoxConverter.UpdateConversionRate();
+            ParseGrimpyBoxConversionItems();
+
+            FreydisCooldownTime = config("Freydis Shrine", "Seconds Per Collection", 60f, "Seconds the shrine needs to store one collection.");
+            FreydisMaxStoredCollections = config("Freydis Shrine", "Max Stored Collections", 5, "Most collections the shrine stores.");
+            FreydisDoubleDropChance = config("Freydis Shrine", "Double Drop Chance", 15f,
+                new ConfigDescription("Chance (0-100) for a double drop.", new AcceptableValueRange<float>(0f, 100f)));
+            FreydisTripleDropChance = config("Freydis Shrine", "Triple Drop Chance", 5f,
+                new ConfigDescription("Chance (0-100) for a triple drop.", new AcceptableValueRange<float>(0f, 100f)));
+            FreydisDropTable = config("Freydis Shrine", "Drop Table", "Resin:1:3:40,GreydwarfEye:1:2:30,Wood:2:5:30",
+                "Drops as ItemName:Min:Max:Weight, comma-separated.");
+            FreydisDeepNorthDropTable = config("Freydis Shrine", "Deep North Drop Table", "Resin:2:4:50,FreezeGland:1:2:50",
+                "Deep North drops as ItemName:Min:Max:Weight, comma-separated.");
+
+            VanillaFermenterTime = config("Fermentation Times", "Fermenter", 2400f, "Fermentation time of the vanilla fermenter, in seconds.");
+            LegendFermenterTime = config("Fermentation Times", "Great Fermenter", 2400f, "Fermentation time of the Great Fermenter, in seconds.");
+            FoodBarrel1Time = config("Fermentation Times", "Food Fermenter", 2400f, "Fermentation time of the Food Fermenter, in seconds.");
+            FoodBarrel2Time = config("Fermentation Times", "Ashwood Food Fermenter", 2400f, "Fermentation time of the Ashwood Food Fermenter, in seconds.");
+
+            ButcherTableEntrailsConfig.Init(Config, ConfigSync);
+            ButcherTableBoneFragmentsConfig.Init(Config, ConfigSync);
+            CookingStationPatches.Initialize();
+
+            _harmony.PatchAll();
+            SetupOptimizedWatcher();
+        }
     }
 }

@@ -1,0 +1,157 @@
+// Stand-in for ItemManager (with PrefabManager): the plug-in's items go into ObjectDB (prefab + recipe) and ZNetScene as the game wakes.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace ItemManager
+{
+    public enum CraftingTable { Disabled, Inventory, Workbench, Cauldron, Forge, ArtisanTable, StoneCutter, MageTable, BlackForge, FoodPreparationTable, MeadKetill, Custom }
+
+    [Flags]
+    public enum Configurability { Disabled = 0, Recipe = 1, Stats = 2, Drop = 4, Trader = 8, Full = Recipe | Drop | Stats | Trader }
+
+    public struct Requirement { public string itemName; public int amount; public int quality; }
+    public class RequiredResourceList
+    {
+        public readonly List<Requirement> Requirements = new List<Requirement>();
+        public void Add(string itemName, int amount, int quality = 0) => Requirements.Add(new Requirement { itemName = itemName, amount = amount, quality = quality });
+    }
+
+    public struct CraftingStationConfig { public CraftingTable Table; public int level; public string custom; }
+    public class CraftingStationList
+    {
+        public readonly List<CraftingStationConfig> Stations = new List<CraftingStationConfig>();
+        public void Add(CraftingTable table, int level) => Stations.Add(new CraftingStationConfig { Table = table, level = level });
+        public void Add(string customTable, int level) => Stations.Add(new CraftingStationConfig { Table = CraftingTable.Custom, level = level, custom = customTable });
+    }
+
+    public class Item
+    {
+        public static readonly List<Item> RegisteredItems = new List<Item>();
+        public readonly GameObject Prefab;
+        public RequiredResourceList RequiredItems = new RequiredResourceList();
+        public RequiredResourceList RequiredUpgradeItems = new RequiredResourceList();
+        public readonly CraftingStationList Crafting = new CraftingStationList();
+        public int CraftAmount = 1;
+        public Configurability Configurable = Configurability.Full;
+        public ConfigEntryBase RecipeIsActive = null;
+        public readonly List<Recipe> Recipes = new List<Recipe>();
+        private ConfigEntryBase _watched;
+
+        public Item(string assetBundleFileName, string prefabName, string folderName = "assets") : this(PrefabManager.RegisterAssetBundle(assetBundleFileName, folderName), prefabName) { }
+        public Item(AssetBundle bundle, string prefabName) : this(PrefabManager.RegisterPrefab(bundle, prefabName, true), true) { }
+        public Item(GameObject prefab, bool skipRegistering = false)
+        {
+            if (!skipRegistering) PrefabManager.RegisterPrefab(prefab, true);
+            Prefab = prefab;
+            RegisteredItems.Add(this);
+        }
+
+        // One recipe per crafting station, enabled while RecipeIsActive is true / non-zero.
+        internal void AddRecipes(ObjectDB db)
+        {
+            Recipes.Clear();
+            foreach (var station in Crafting.Stations.Where(s => s.Table != CraftingTable.Disabled))
+            {
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.name = "Recipe_" + Prefab.name;
+                recipe.m_item = Prefab.GetComponent<ItemDrop>();
+                recipe.m_amount = CraftAmount;
+                recipe.m_craftingStation = station.Table == CraftingTable.Inventory ? null : GameLookup.Station(station.Table == CraftingTable.Custom ? station.custom : StationPrefab(station.Table));
+                recipe.m_resources = RequiredItems.Requirements.Select(r => new Piece.Requirement { m_resItem = GameLookup.Find(r.itemName)?.GetComponent<ItemDrop>(), m_amount = r.amount })
+                    .Where(r => r.m_resItem != null).ToArray();
+                db.m_recipes.Add(recipe);
+                Recipes.Add(recipe);
+            }
+            UpdateEnabled();
+            if (RecipeIsActive != null && _watched != RecipeIsActive) GameLookup.OnChange(_watched = RecipeIsActive, UpdateEnabled);
+        }
+
+        private void UpdateEnabled() { foreach (var recipe in Recipes) recipe.m_enabled = GameLookup.IsActive(RecipeIsActive); }
+
+        private static string StationPrefab(CraftingTable table) => table switch
+        {
+            CraftingTable.Workbench => "piece_workbench", CraftingTable.Cauldron => "piece_cauldron", CraftingTable.Forge => "forge",
+            CraftingTable.ArtisanTable => "piece_artisanstation", CraftingTable.StoneCutter => "piece_stonecutter", CraftingTable.MageTable => "piece_magetable",
+            CraftingTable.BlackForge => "blackforge", CraftingTable.FoodPreparationTable => "piece_preptable", CraftingTable.MeadKetill => "piece_MeadCauldron", _ => null
+        };
+    }
+
+    public static class PrefabManager
+    {
+        public static readonly List<GameObject> ObjectDBPrefabs = new List<GameObject>();
+        public static readonly List<GameObject> ZnetOnlyPrefabs = new List<GameObject>();
+
+        static PrefabManager() => new Harmony("stubs.itemmanager").CreateClassProcessor(typeof(Patches)).Patch();
+
+        public static AssetBundle RegisterAssetBundle(string assetBundleFileName, string folderName = "assets") => AssetBundle.ForName(assetBundleFileName);
+        public static GameObject RegisterPrefab(string assetBundleFileName, string prefabName, string folderName = "assets") => RegisterPrefab(RegisterAssetBundle(assetBundleFileName, folderName), prefabName);
+        public static GameObject RegisterPrefab(AssetBundle assets, string prefabName, bool addToObjectDb = false)
+            => RegisterPrefab(assets.LoadAsset<GameObject>(prefabName) ?? throw new InvalidOperationException($"Prefab '{prefabName}' is not in asset bundle '{assets.name}'."), addToObjectDb);
+        public static GameObject RegisterPrefab(GameObject prefab, bool addToObjectDb = false)
+        {
+            var list = addToObjectDb ? ObjectDBPrefabs : ZnetOnlyPrefabs;
+            if (!list.Contains(prefab)) list.Add(prefab);
+            return prefab;
+        }
+
+        [HarmonyPatch]
+        private static class Patches
+        {
+            [HarmonyPatch(typeof(ObjectDB), "Awake"), HarmonyPrefix, HarmonyPriority(Priority.First)]
+            private static void ObjectDBAwakePrefix(ObjectDB __instance)
+            {
+                foreach (var prefab in ObjectDBPrefabs) if (!__instance.m_items.Contains(prefab)) __instance.m_items.Add(prefab);
+            }
+
+            [HarmonyPatch(typeof(ObjectDB), "Awake"), HarmonyPostfix, HarmonyPriority(Priority.First)]
+            private static void ObjectDBAwakePostfix(ObjectDB __instance)
+            {
+                foreach (var item in Item.RegisteredItems) item.AddRecipes(__instance);
+            }
+
+            [HarmonyPatch(typeof(ZNetScene), "Awake"), HarmonyPrefix, HarmonyPriority(Priority.First)]
+            private static void ZNetSceneAwakePrefix(ZNetScene __instance)
+            {
+                foreach (var prefab in ObjectDBPrefabs.Concat(ZnetOnlyPrefabs)) GameLookup.AddPrefab(__instance, prefab);
+            }
+
+            [HarmonyPatch(typeof(ZNetScene), "Awake"), HarmonyPostfix, HarmonyPriority(Priority.First)]
+            private static void ZNetSceneAwakePostfix(ZNetScene __instance)
+            {
+                foreach (var prefab in ObjectDBPrefabs.Concat(ZnetOnlyPrefabs)) GameLookup.NamePrefab(__instance, prefab);
+            }
+        }
+    }
+
+    // Lookups shared by the ItemManager and PieceManager stand-ins.
+    internal static class GameLookup
+    {
+        public static GameObject Find(string name)
+            => (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null) ?? (ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null);
+
+        public static CraftingStation Station(string prefabName)
+        {
+            GameObject prefab = prefabName != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
+            return prefab != null ? prefab.GetComponent<CraftingStation>() : null;
+        }
+
+        public static bool IsActive(ConfigEntryBase entry)
+            => entry == null || (entry.BoxedValue is bool b ? b : Convert.ToDouble(entry.BoxedValue, CultureInfo.InvariantCulture) != 0);
+
+        public static void OnChange(ConfigEntryBase entry, Action action)
+            => entry.ConfigFile.SettingChanged += (_, args) => { if (args.ChangedSetting == entry) action(); };
+
+        public static void AddPrefab(ZNetScene scene, GameObject prefab) { if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab); }
+
+        public static void NamePrefab(ZNetScene scene, GameObject prefab)
+        {
+            int hash = prefab.name.GetStableHashCode();
+            if (!scene.m_namedPrefabs.ContainsKey(hash)) scene.m_namedPrefabs[hash] = prefab;
+        }
+    }
+}

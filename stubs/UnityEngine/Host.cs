@@ -1,0 +1,105 @@
+// Stand-in for UnityEngine Time, Input, KeyCode, Application and Debug, plus StubHost: the host's step (time, Start/Update/LateUpdate, invokes) and keys.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; internal set; }
+        public static float deltaTime { get; internal set; } = 0.02f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static int frameCount { get; internal set; }
+        static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
+        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+    }
+
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool anyKey => s_held.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+    }
+
+    public static class Application
+    {
+        public static bool isBatchMode { get; set; }
+        public static bool isPlaying => true;
+        public static string productName => "valheim";
+        public static string version => "0.0.0";
+        public static string dataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
+        public static string persistentDataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message) => Console.WriteLine("[Unity] Warning: " + message);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) => Console.Error.WriteLine("[Unity] Error: " + message);
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogException(Exception e) => Console.Error.WriteLine("[Unity] Exception: " + e);
+    }
+
+    public static class StubHost
+    {
+        internal sealed class Invocation { public MonoBehaviour target; public string method; public float due, rate; }
+        internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Invocation> s_invokes = new List<Invocation>();
+        internal static readonly List<(float due, Action action)> s_delayed = new List<(float, Action)>();
+        public static event Action BeforeStep;
+
+        public static void Step(float deltaTime = 0.02f)
+        {
+            Time.deltaTime = deltaTime; Time.time += deltaTime; Time.frameCount++;
+            BeforeStep?.Invoke();
+            static bool ULive(MonoBehaviour b) => b.u_awake && b.u_enabled && !b.u_destroyed && b.u_go != null && b.u_go.activeInHierarchy;
+            foreach (var b in s_behaviours.ToArray()) if (ULive(b) && !b.u_started) { b.u_started = true; b.UCall("Start"); }
+            foreach (var message in new[] { "FixedUpdate", "Update", "LateUpdate" })
+                foreach (var b in s_behaviours.ToArray()) if (ULive(b) && b.u_started) b.UCall(message);
+            // Due invokes, earliest first; a repeating one fires again for each period that has passed.
+            for (var next = NextDue(); next != null; next = NextDue())
+            {
+                if (next.rate > 0f) next.due += next.rate; else s_invokes.Remove(next);
+                if (!next.target.u_destroyed && next.target.u_go != null && next.target.u_go.activeInHierarchy) next.target.UCall(next.method);
+            }
+            foreach (var d in s_delayed.Where(d => d.due <= Time.time).ToList()) { s_delayed.Remove(d); d.action(); }
+            Input.s_down.Clear(); Input.s_up.Clear();
+        }
+        static Invocation NextDue() => s_invokes.Where(i => i.due <= Time.time).OrderBy(i => i.due).FirstOrDefault();
+
+        public static void SetKey(KeyCode key, bool held)
+        {
+            if (held && Input.s_held.Add(key)) Input.s_down.Add(key);
+            else if (!held && Input.s_held.Remove(key)) Input.s_up.Add(key);
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
+        Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
+        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265,
+        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293, F13 = 294, F14 = 295, F15 = 296,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        RightMeta = 309, RightCommand = 309, RightApple = 309, LeftMeta = 310, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313,
+        Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333, JoystickButton4 = 334, JoystickButton5 = 335,
+        JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339,
+    }
+}
