@@ -688,6 +688,30 @@ namespace ValheimCuisine
             FoodBarrel1Time = config("Fermentation Times", "Food Fermenter", 2400f, "Fermentation time of the Food Fermenter, in seconds.");
             FoodBarrel2Time = config("Fermentation Times", "Ashwood Food Fermenter", 2400f, "Fermentation time of the Ashwood Food Fermenter, in seconds.");
 
+            CultivatorSoils.Init(Config, ConfigSync);
+            RanEmbraceSerpents.Init(Config, ConfigSync);
+
+            AssetBundle bundle = ItemManager.PrefabManager.RegisterAssetBundle("valheimcuisine", "assets");
+            foreach (GameObject prefab in bundle.LoadAllAssets<GameObject>())
+            {
+                if (prefab.GetComponent<ItemDrop>() != null)
+                {
+                    ItemManager.Item item = new ItemManager.Item(bundle, prefab.name);
+                    item.RecipeIsActive = CreateRecipeToggle(item);
+                }
+                else if (prefab.GetComponent<Piece>() != null)
+                {
+                    PieceManager.BuildPiece piece = new PieceManager.BuildPiece(bundle, prefab.name);
+                    piece.RecipeIsActive = CreateRecipeToggle(piece);
+                    if (prefab.GetComponentsInChildren<Transform>(true).Any(t => t.name == "QuernTop")) QuernSpin.Attach(piece.Prefab);
+                }
+                else if (prefab.GetComponent<Location>() != null)
+                {
+                    LocationNetViewFix.Track(prefab);
+                }
+            }
+            ModAudio.Initialize(bundle);
+
             ButcherTableEntrailsConfig.Init(Config, ConfigSync);
             ButcherTableBoneFragmentsConfig.Init(Config, ConfigSync);
             CookingStationPatches.Initialize();

@@ -511,3 +511,4 @@ public class Recipe : ScriptableObject
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
+public class Location : MonoBehaviour { }
