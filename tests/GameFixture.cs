@@ -37,6 +37,11 @@ public sealed partial class GameFixture
         File.WriteAllText(ConfigPath, "[Conversions - Oven]\nConversions = CarrotSeeds:Carrot:20;Broken;Flax:NoSuchItem:10;Flax:LinothThread:abc;Flax:LinothThread:10\n");
         UnityEngine.Random.InitState(1);
 
+        // The plug-in's asset bundle holds its (placeholder) content before the plug-in starts and reads it.
+        BundleB();
+        BundleC();
+        BundleD();
+        BundleE();
         Plugin = new GameObject("BepInEx_Manager").AddComponent<ValheimCuisinePlugin>();
 
         s_prefabs = new GameObject("_Prefabs");
@@ -52,12 +57,17 @@ public sealed partial class GameFixture
         main.AddComponent<ZNet>();
         main.AddComponent<Game>();
         main.AddComponent<ObjectDB>().m_items.AddRange(s_content.Where(go => go.GetComponent<ItemDrop>() != null));
+        main.GetComponent<ObjectDB>().m_StatusEffects.AddRange(s_effects);
         main.AddComponent<ZNetScene>().m_prefabs.AddRange(s_content);
         main.SetActive(true);
         Player = Game.instance.SpawnPlayer(Vector3.zero);
         StubHost.Step();
     }
 
+    static partial void BundleB();
+    static partial void BundleC();
+    static partial void BundleD();
+    static partial void BundleE();
     static partial void ContentB();
     static partial void ContentC();
     static partial void ContentD();
@@ -80,6 +90,27 @@ public sealed partial class GameFixture
         s_content.Add(go);
         return go;
     }
+
+    /// <summary>A prefab of the plug-in's asset bundle "valheimcuisine" (under an inactive holder), for the Bundle* parts.</summary>
+    public static GameObject BundlePrefab(string name)
+    {
+        if (s_bundle == null) { s_bundle = new GameObject("_Bundle"); s_bundle.SetActive(false); }
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_bundle.transform);
+        AssetBundle.ForName("valheimcuisine").Add(go);
+        return go;
+    }
+    static GameObject s_bundle;
+
+    /// <summary>A status effect placed into ObjectDB as it wakes; found by the hash of its name.</summary>
+    public static T Effect<T>(string name) where T : StatusEffect
+    {
+        T se = ScriptableObject.CreateInstance<T>();
+        se.name = name;
+        s_effects.Add(se);
+        return se;
+    }
+    static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
 
     /// <summary>An item prefab as the game defines one: "$item_" + lower-case name.</summary>
     public static ItemDrop Item(string name)

@@ -66,9 +66,10 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
+    // As in the game, a method registered twice on one view throws (duplicate key).
+    public void Register(string name, Action<long> f) => m_functions.Add(name.GetStableHashCode(), f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), f);
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
     // Every target is this process, so the handler registered here runs at once.
     public void InvokeRPC(long targetID, string method, params object[] parameters)

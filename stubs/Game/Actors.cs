@@ -87,7 +87,9 @@ public class Character : MonoBehaviour, IDestructible
     {
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
+        // As ZNetScene.Destroy in the game: the ZDO goes now, the object at the end of the frame (Unity's Destroy), so the rest of this frame still sees it.
+        if (m_nview != null) m_nview.ResetZDO();
+        StubHost.s_delayed.Add((Time.time, () => { if (this) Destroy(gameObject); }));
     }
     public void Stagger(Vector3 forceDirection) => RPC_Stagger(ZDOMan.GetSessionID(), forceDirection);
     public void RPC_Stagger(long sender, Vector3 forceDirection) => m_staggerTime = Time.time;

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: creature spawners, offering bowls, drop tables.
+// Stand-in for the game's own assembly: creature spawners, offering bowls, drop tables, destructibles.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -241,9 +241,30 @@ public class DropOnDestroyed : MonoBehaviour
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
 
+    void Awake()
+    {
+        if (GetComponent<Destructible>() is Destructible destructible) destructible.m_onDestroyed += OnDestroyed;
+        if (GetComponent<WearNTear>() is WearNTear wnt) wnt.m_onDestroyed += OnDestroyed;
+    }
+
     public void OnDestroyed()
     {
         foreach (GameObject item in m_dropWhenDestroyed.GetDropList())
             if (item != null) Instantiate(item, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+    }
+}
+
+// A destructible object (a bird, a rock): destroying it runs m_onDestroyed, then removes it.
+public class Destructible : MonoBehaviour, IDestructible
+{
+    public Action m_onDestroyed;
+    public ZNetView m_nview;
+    void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public void Destroy(HitData hit = null)
+    {
+        m_onDestroyed?.Invoke();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+        else UnityEngine.Object.Destroy(gameObject);
     }
 }

@@ -55,7 +55,9 @@ namespace ItemManager
         internal void AddRecipes(ObjectDB db)
         {
             Recipes.Clear();
-            foreach (var station in Crafting.Stations.Where(s => s.Table != CraftingTable.Disabled))
+            // An item listing no crafting station gets one recipe crafted by hand.
+            var stations = Crafting.Stations.Count > 0 ? Crafting.Stations : new List<CraftingStationConfig> { new CraftingStationConfig { Table = CraftingTable.Inventory } };
+            foreach (var station in stations.Where(s => s.Table != CraftingTable.Disabled))
             {
                 var recipe = ScriptableObject.CreateInstance<Recipe>();
                 recipe.name = "Recipe_" + Prefab.name;
