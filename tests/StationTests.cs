@@ -177,7 +177,7 @@ public class StationTests
             GameFixture.Run(1250f, 10f);
             hook.GetSlot(0, out string item, out _, out _, out _);
             Assert.Equal("VC_Stockfish", item);
-            GameFixture.Run(1300f, 10f);
+            GameFixture.Run(2350f, 10f); // three whole days in all, so the time of day is as before
             hook.GetSlot(0, out item, out _, out CookingStation.Status status, out _);
             Assert.Equal("VC_Stockfish", item);
             Assert.NotEqual(CookingStation.Status.Burnt, status);
