@@ -110,10 +110,9 @@ namespace ValheimCuisine
         private string[] _poolMistlands = Array.Empty<string>();
         private BonusDrop[] _drops = Array.Empty<BonusDrop>();
 
-        // The game's day runs from 0.15 to 0.85 of each m_dayLengthSec cycle: EnvMan rescales that
-        // part to the day fraction 0.25..0.75, which IsDay/IsDaylight treat as day.
-        private const double DayStartFraction = 0.15;
-        private const double DayEndFraction = 0.85;
+        // The part of each m_dayLengthSec cycle that EnvMan.IsDay treats as day.
+        private const double DayStartFraction = 0.25;
+        private const double DayEndFraction = 0.75;
 
         internal SoilDefinition(int index, string key, string displayName, string prefabName, string tokenBase,
             string defaultCost, float defaultGrowthBonus, float defaultYieldChance, string defaultAllowedCrops,

@@ -366,7 +366,7 @@ public class SoilTests : IDisposable
             if (EnvMan.IsDay()) day += 0.02; else night += 0.02;
         }
 
-        Assert.InRange(day, 14, 28);
+        Assert.InRange(day, 9, 21);
         foreach (var crop in crops)
             Assert.Equal((day + night) * crop.flat + day * crop.day + night * crop.night, Find<Plant>(crop.pos).TimeSincePlanted(), 0.1);
     }

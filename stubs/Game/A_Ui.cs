@@ -25,7 +25,7 @@ public class Game : MonoBehaviour
     }
 }
 
-// The day cycle comes from the world clock: the raw part 0.15..0.85 of each cycle is rescaled to the day 0.25..0.75.
+// The day cycle comes from the world clock; the day fraction 0.25..0.75 is day.
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
@@ -36,8 +36,7 @@ public class EnvMan : MonoBehaviour
     public float GetDayFraction()
     {
         double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
-        float f = (float)(time % m_dayLengthSec / m_dayLengthSec);
-        return f < 0.15f ? f / 0.15f * 0.25f : f > 0.85f ? 0.75f + (f - 0.85f) / 0.15f * 0.25f : 0.25f + (f - 0.15f) / 0.7f * 0.5f;
+        return (float)(time % m_dayLengthSec / m_dayLengthSec);
     }
     public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() => !IsDay();
