@@ -263,10 +263,6 @@ namespace BepInEx.Configuration
         }
 
         public string Serialize() => _allKeys == null ? string.Empty : string.Join(" + ", _allKeys);
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-        private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : Serialize();
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);

@@ -9,13 +9,11 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Trophy = 13, TwoHandedWeapon = 14, Tool = 19 }
         public class SharedData
         {
             public string m_name = "";
-            public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1, m_value;
-            public float m_weight = 1f, m_foodEitr;
+            public float m_foodEitr;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new Attack(), m_secondaryAttack = new Attack();
@@ -84,11 +82,6 @@ public class Inventory
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
         return AddItem(item);
-    }
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "")
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        return prefab != null && AddItem(prefab, stack) ? m_inventory.LastOrDefault(i => i.m_dropPrefab == prefab) : null;
     }
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {

@@ -11,7 +11,6 @@ public class ZNet : MonoBehaviour
 
     void Awake() { instance = this; ZDOMan.instance = new ZDOMan(); ZRoutedRpc.instance = new ZRoutedRpc(); }
     void OnDestroy() { if (instance == this) instance = null; }
-    public bool IsServer() => true;
     public DateTime GetTime() => s_epoch.AddSeconds(Time.time);
     public double GetTimeSeconds() => GetTime().Ticks / (double)TimeSpan.TicksPerSecond;
 }
@@ -69,7 +68,6 @@ public class ZNetView : MonoBehaviour
     // As in the game, a method registered twice on one view throws (duplicate key).
     public void Register(string name, Action<long> f) => m_functions.Add(name.GetStableHashCode(), f);
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), f);
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
     // Every target is this process, so the handler registered here runs at once.
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -110,11 +108,6 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 }
 
 public class ZDOMan
@@ -141,10 +134,7 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     // Delivered here when the target is everybody or this process.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

@@ -199,7 +199,6 @@ public class Player : Humanoid
     public void SetMaxHealth(float health, bool flashBar) { m_maxHp = health; if (m_hp > health) m_hp = health; }
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Min(m_stamina, stamina); }
     public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; m_eitr = Mathf.Min(m_eitr, eitr); }
-    public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
     public float GetEitr() => m_eitr;
@@ -300,7 +299,6 @@ public class HitData
     public Skills.SkillType m_skill;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     public Character GetAttacker() => m_attacker.IsNone() ? null : Character.s_characters.FirstOrDefault(c => c != null && c.GetZDOID() == m_attacker);
 }
 

@@ -159,7 +159,7 @@ public class SpawnSystem : MonoBehaviour
 
 public class OfferingBowl : MonoBehaviour
 {
-    public string m_name = "", m_usedAltarText = "$msg_offerdone", m_wrongOfferText = "$msg_offerwrong", m_incompleteOfferText = "$msg_incompleteoffering";
+    public string m_usedAltarText = "$msg_offerdone", m_wrongOfferText = "$msg_offerwrong", m_incompleteOfferText = "$msg_incompleteoffering";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;

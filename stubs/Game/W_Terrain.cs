@@ -77,7 +77,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
 
     public bool GetGroundHeight(Vector3 p, out float height)

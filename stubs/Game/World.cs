@@ -9,7 +9,7 @@ public class CookingStation : MonoBehaviour
     public enum Status { NotDone, Done, Burnt }
     [Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
     public string m_name = "";
-    public Switch m_addFoodSwitch, m_addFuelSwitch;
+    public Switch m_addFuelSwitch;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform[] m_slots = new Transform[0];
     public ItemDrop m_overCookedItem, m_fuelItem;
@@ -418,12 +418,10 @@ public class PickableItem : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads, Max, All = 100 }
-    [Serializable] public class Requirement { public ItemDrop m_resItem; public int m_amount = 1, m_amountPerLevel = 1; public bool m_recover = true; }
+    [Serializable] public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; public bool m_recover = true; }
     public string m_name = "", m_description = "";
     public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
-    public PieceCategory m_category;
     public CraftingStation m_craftingStation;
     public bool m_enabled = true;
     public Heightmap.Biome m_onlyInBiome;
@@ -437,14 +435,7 @@ public class Piece : MonoBehaviour
         if (m_nview != null && m_nview.GetZDO() != null) m_creator = m_nview.GetZDO().GetLong(s_creator, m_creator);
     }
 
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_creator, uid);
-    }
-
     public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 }
 
@@ -471,7 +462,6 @@ public class CraftingStation : MonoBehaviour
 
 public class StationExtension : MonoBehaviour
 {
-    public CraftingStation m_craftingStation;
     public string GetHoverText() => Localization.instance.Localize(GetComponent<Piece>() is Piece piece ? piece.m_name : "");
 }
 
@@ -506,7 +496,7 @@ public class Switch : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1, m_minStationLevel = 1;
+    public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];

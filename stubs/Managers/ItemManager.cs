@@ -11,22 +11,16 @@ namespace ItemManager
 {
     public enum CraftingTable { Disabled, Inventory, Workbench, Cauldron, Forge, ArtisanTable, StoneCutter, MageTable, BlackForge, FoodPreparationTable, MeadKetill, Custom }
 
-    [Flags]
-    public enum Configurability { Disabled = 0, Recipe = 1, Stats = 2, Drop = 4, Trader = 8, Full = Recipe | Drop | Stats | Trader }
-
-    public struct Requirement { public string itemName; public int amount; public int quality; }
+    public struct Requirement { public string itemName; public int amount; }
     public class RequiredResourceList
     {
         public readonly List<Requirement> Requirements = new List<Requirement>();
-        public void Add(string itemName, int amount, int quality = 0) => Requirements.Add(new Requirement { itemName = itemName, amount = amount, quality = quality });
     }
 
-    public struct CraftingStationConfig { public CraftingTable Table; public int level; public string custom; }
+    public struct CraftingStationConfig { public CraftingTable Table; public string custom; }
     public class CraftingStationList
     {
         public readonly List<CraftingStationConfig> Stations = new List<CraftingStationConfig>();
-        public void Add(CraftingTable table, int level) => Stations.Add(new CraftingStationConfig { Table = table, level = level });
-        public void Add(string customTable, int level) => Stations.Add(new CraftingStationConfig { Table = CraftingTable.Custom, level = level, custom = customTable });
     }
 
     public class Item
@@ -34,15 +28,12 @@ namespace ItemManager
         public static readonly List<Item> RegisteredItems = new List<Item>();
         public readonly GameObject Prefab;
         public RequiredResourceList RequiredItems = new RequiredResourceList();
-        public RequiredResourceList RequiredUpgradeItems = new RequiredResourceList();
         public readonly CraftingStationList Crafting = new CraftingStationList();
         public int CraftAmount = 1;
-        public Configurability Configurable = Configurability.Full;
         public ConfigEntryBase RecipeIsActive = null;
         public readonly List<Recipe> Recipes = new List<Recipe>();
         private ConfigEntryBase _watched;
 
-        public Item(string assetBundleFileName, string prefabName, string folderName = "assets") : this(PrefabManager.RegisterAssetBundle(assetBundleFileName, folderName), prefabName) { }
         public Item(AssetBundle bundle, string prefabName) : this(PrefabManager.RegisterPrefab(bundle, prefabName, true), true) { }
         public Item(GameObject prefab, bool skipRegistering = false)
         {
@@ -91,7 +82,6 @@ namespace ItemManager
         static PrefabManager() => new Harmony("stubs.itemmanager").CreateClassProcessor(typeof(Patches)).Patch();
 
         public static AssetBundle RegisterAssetBundle(string assetBundleFileName, string folderName = "assets") => AssetBundle.ForName(assetBundleFileName);
-        public static GameObject RegisterPrefab(string assetBundleFileName, string prefabName, string folderName = "assets") => RegisterPrefab(RegisterAssetBundle(assetBundleFileName, folderName), prefabName);
         public static GameObject RegisterPrefab(AssetBundle assets, string prefabName, bool addToObjectDb = false)
             => RegisterPrefab(assets.LoadAsset<GameObject>(prefabName) ?? throw new InvalidOperationException($"Prefab '{prefabName}' is not in asset bundle '{assets.name}'."), addToObjectDb);
         public static GameObject RegisterPrefab(GameObject prefab, bool addToObjectDb = false)

@@ -9,35 +9,22 @@ using UnityEngine;
 namespace PieceManager
 {
     public enum CraftingTable { None, Workbench, Cauldron, Forge, ArtisanTable, StoneCutter, MageTable, BlackForge, FoodPreparationTable, MeadKetill, Custom }
-    public enum BuildPieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Custom = 99, All = 100 }
 
     public struct Requirement { public string itemName; public int amount; public bool recover; }
     public class RequiredResourcesList
     {
         public readonly List<Requirement> Requirements = new List<Requirement>();
-        public void Add(string item, int amount, bool recover) => Requirements.Add(new Requirement { itemName = item, amount = amount, recover = recover });
-    }
-
-    public class BuildingPieceCategory
-    {
-        public BuildPieceCategory Category = BuildPieceCategory.Misc;
-        public string custom = "";
-        public void Set(BuildPieceCategory category) => Category = category;
-        public void Set(string customCategory) { Category = BuildPieceCategory.Custom; custom = customCategory; }
     }
 
     public class PieceTool
     {
         public readonly HashSet<string> Tools = new HashSet<string>();
-        public void Add(string tool) => Tools.Add(tool);
     }
 
     public struct CraftingStationConfig { public CraftingTable Table; public string custom; }
     public class CraftingStationList
     {
         public readonly List<CraftingStationConfig> Stations = new List<CraftingStationConfig>();
-        public void Set(CraftingTable table) => Stations.Add(new CraftingStationConfig { Table = table });
-        public void Set(string customTable) => Stations.Add(new CraftingStationConfig { Table = CraftingTable.Custom, custom = customTable });
     }
 
     public class BuildPiece
@@ -45,7 +32,6 @@ namespace PieceManager
         public static readonly List<BuildPiece> RegisteredPieces = new List<BuildPiece>();
         public readonly GameObject Prefab;
         public readonly RequiredResourcesList RequiredItems = new RequiredResourcesList();
-        public readonly BuildingPieceCategory Category = new BuildingPieceCategory();
         public readonly PieceTool Tool = new PieceTool();
         public CraftingStationList Crafting = new CraftingStationList();
         public ConfigEntryBase RecipeIsActive = null;
@@ -53,7 +39,6 @@ namespace PieceManager
 
         static BuildPiece() => new Harmony("stubs.piecemanager").CreateClassProcessor(typeof(Patches)).Patch();
 
-        public BuildPiece(string assetBundleFileName, string prefabName, string folderName = "assets") : this(AssetBundle.ForName(assetBundleFileName), prefabName) { }
         public BuildPiece(AssetBundle bundle, string prefabName)
         {
             Prefab = bundle.LoadAsset<GameObject>(prefabName) ?? throw new System.InvalidOperationException($"Prefab '{prefabName}' is not in asset bundle '{bundle.name}'.");

@@ -18,7 +18,6 @@ namespace ServerSync
         public readonly ConfigEntry<T> SourceConfig;
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
         public override ConfigEntryBase BaseConfig => SourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
     }
 
     public class ConfigSync

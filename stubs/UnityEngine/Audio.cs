@@ -24,12 +24,6 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; } = 1;
-        public int frequency { get; private set; } = 44100;
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
     }
 
     public sealed class AudioSource : Behaviour
@@ -37,12 +31,9 @@ namespace UnityEngine
         float m_start = -1f;
         public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
-        public float volume = 1f, pitch = 1f;
-        public bool loop, mute, playOnAwake = true;
-        public bool isPlaying => m_start >= 0f && clip != null && (loop || Time.time - m_start < clip.length / Math.Max(Math.Abs(pitch), 0.01f));
+        public bool playOnAwake = true;
         public void Play() => m_start = clip != null ? Time.time : -1f;
         public void Stop() => m_start = -1f;
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) { }
         internal override void UOnActivate() { if (playOnAwake && u_enabled) Play(); }
         internal override void UOnDeactivate() => Stop();
     }

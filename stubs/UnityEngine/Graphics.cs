@@ -21,8 +21,8 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour { public Color color = Color.white; }
-    public class Image : Graphic { public Sprite sprite; public float fillAmount = 1f; }
+    public class Graphic : Behaviour { }
+    public class Image : Graphic { public Sprite sprite; }
     public class Text : Graphic { public string text = ""; }
 }
 
@@ -90,9 +90,6 @@ namespace UnityEngine
             graphicsFormat = format;
         }
         void Init(int w, int h, TextureFormat f, bool mips, bool linear) { format = f; Setup(w, h, IsFloat(f), mips, linear, ToGraphics(f, linear)); }
-        public Color GetPixel(int x, int y) { Readable(); return Texel(m_px, x, y); }
-        public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(m_px, u, v); }
-        public Color[] GetPixels(int miplevel = 0) { Readable(); return (Color[])m_px.Clone(); }
         public Color32[] GetPixels32(int miplevel = 0) { Readable(); return m_px.Select(c => (Color32)c).ToArray(); }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_w && y < m_h) m_px[y * m_w + x] = Store(color); }
         public void SetPixels(Color[] colors, int miplevel = 0) => SetPixels(0, 0, m_w, m_h, colors, miplevel);
@@ -103,9 +100,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors, int miplevel = 0) => SetPixels(colors?.Select(c => (Color)c).ToArray(), miplevel);
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, m_mips);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { Init(width, height, format, hasMipMap, !isDataSRGB && !m_float); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             RenderTexture rt = RenderTexture.active;
@@ -151,18 +145,13 @@ namespace UnityEngine
             format = textureFormat; Setup(width, height, IsFloat(textureFormat), mipChain, linear, ToGraphics(textureFormat, linear));
             m_slices = Enumerable.Range(0, depth).Select(_ => new Color[width * height]).ToArray();
         }
-        public Texture2DArray(int width, int height, int depth, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, depth, ToTexture(format), flags.HasFlag(TextureCreationFlags.MipChain), !format.ToString().Contains("SRGB")) => graphicsFormat = format;
         internal override Color[] Slice(int element) => m_slices[element];
         public Color[] GetPixels(int arrayElement, int miplevel = 0) { Readable(); return (Color[])m_slices[arrayElement].Clone(); }
-        public Color32[] GetPixels32(int arrayElement, int miplevel = 0) { Readable(); return m_slices[arrayElement].Select(c => (Color32)c).ToArray(); }
         public void SetPixels(Color[] colors, int arrayElement, int miplevel = 0)
         {
             if (colors == null || colors.Length < m_w * m_h) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < m_w * m_h; i++) m_slices[arrayElement][i] = Store(colors[i]);
         }
-        public void SetPixels32(Color32[] colors, int arrayElement, int miplevel = 0) => SetPixels(colors?.Select(c => (Color)c).ToArray(), arrayElement, miplevel);
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         internal override void UAfterClone() => m_slices = m_slices.Select(s => (Color[])s.Clone()).ToArray();
     }
 
@@ -172,7 +161,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public RenderTextureFormat format { get; private set; }
         public int depth { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
             bool isFloat = format == RenderTextureFormat.ARGBHalf || format == RenderTextureFormat.ARGBFloat || format == RenderTextureFormat.DefaultHDR;
@@ -188,9 +176,6 @@ namespace UnityEngine
             return rt;
         }
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null && !s_pool.Contains(temp)) s_pool.Add(temp); }
-        public bool Create() => true;
-        public bool IsCreated() => true;
-        public void Release() { }
     }
 
     public static class Graphics
@@ -204,7 +189,6 @@ namespace UnityEngine
                 for (int x = 0; x < dest.width; x++)
                     dest.m_px[y * dest.width + x] = dest.Store(source.Sample(src, (x + 0.5f) / dest.width * scale.x + offset.x, (y + 0.5f) / dest.height * scale.y + offset.y));
         }
-        public static void CopyTexture(Texture src, Texture dst) => CopyTexture(src, 0, 0, dst, 0, 0);
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
         {
             if (src.width != dst.width || src.height != dst.height || srcMip != 0 || dstMip != 0) throw new ArgumentException("Graphics.CopyTexture called with mismatching texture sizes or mip levels");
@@ -233,7 +217,6 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        static readonly List<string> s_ids = new List<string>();
         static readonly Dictionary<string, string[]> s_builtin = new Dictionary<string, string[]>
         {
             ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap" },
@@ -250,8 +233,6 @@ namespace UnityEngine
         public Shader(string name, params string[] properties) { this.name = name; m_props = new HashSet<string>(properties); }
         public static Shader Find(string name) =>
             Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name) ?? (s_builtin.TryGetValue(name, out var p) ? new Shader(name, p) : null);
-        public static int PropertyToID(string name) { lock (s_ids) { int i = s_ids.IndexOf(name); if (i < 0) { s_ids.Add(name); i = s_ids.Count - 1; } return i + 1; } }
-        internal static string NameOf(int id) { lock (s_ids) return id > 0 && id <= s_ids.Count ? s_ids[id - 1] : null; }
     }
 
     public class Material : Object
@@ -261,37 +242,16 @@ namespace UnityEngine
         int m_queue = -1;
         public Shader shader { get; set; }
         public Material(Shader shader) => this.shader = shader;
-        public Material(Material source)
-        {
-            shader = source.shader; m_props = new Dictionary<string, object>(source.m_props);
-            m_keywords = new HashSet<string>(source.m_keywords); m_queue = source.m_queue; name = source.name;
-        }
         public int renderQueue { get => m_queue >= 0 ? m_queue : shader != null ? shader.renderQueue : 2000; set => m_queue = value; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => shader != null && shader.m_props.Contains(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
         T Get<T>(string n) => n != null && m_props.TryGetValue(n, out var v) && v is T t ? t : default;
         public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => Get<float>(name);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => Get<Color>(name);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-        public void SetVector(string name, Vector4 value) => m_props[name] = (Color)value;
-        public Vector4 GetVector(string name) => Get<Color>(name);
         public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? new string[0]); }
         internal override void UAfterClone() { m_props = new Dictionary<string, object>(m_props); m_keywords = new HashSet<string>(m_keywords); }
     }
 
@@ -304,15 +264,11 @@ namespace UnityEngine
         int[] m_t = new int[0];
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
         public Vector3[] vertices { get => Copy(m_v); set => m_v = Copy(value); }
-        public Vector3[] normals { get => Copy(m_n); set => m_n = Copy(value); }
         public Vector2[] uv { get => Copy(m_uv); set => m_uv = Copy(value); }
-        public Color[] colors { get => Copy(m_c); set => m_c = Copy(value); }
         public Color32[] colors32 { get => m_c.Select(c => (Color32)c).ToArray(); set => m_c = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray(); }
-        public Vector4[] tangents { get => Copy(m_tan); set => m_tan = Copy(value); }
         public int[] triangles { get => Copy(m_t); set => m_t = Copy(value); }
         public int vertexCount => m_v.Length;
         public Bounds bounds { get; set; }
-        public void Clear() { m_v = new Vector3[0]; m_n = new Vector3[0]; m_uv = new Vector2[0]; m_c = new Color[0]; m_tan = new Vector4[0]; m_t = new int[0]; }
         public void RecalculateBounds()
         {
             if (m_v.Length == 0) { bounds = default; return; }
@@ -352,38 +308,17 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        bool m_owned;
         public Mesh sharedMesh;
-        public Mesh mesh
-        {
-            get { if (sharedMesh != null && !m_owned) { sharedMesh = Instantiate(sharedMesh); m_owned = true; } return sharedMesh; }
-            set { sharedMesh = value; m_owned = true; }
-        }
     }
 
     public class Renderer : Component
     {
         Material[] m_mats = new Material[0];
-        readonly HashSet<Material> m_instances = new HashSet<Material>();
-        public bool enabled = true, receiveShadows = true;
+        public bool receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public Material sharedMaterial { get => m_mats.Length > 0 ? m_mats[0] : null; set { if (m_mats.Length == 0) m_mats = new Material[1]; m_mats[0] = value; } }
-        public Material[] sharedMaterials { get => (Material[])m_mats.Clone(); set => m_mats = value == null ? new Material[0] : (Material[])value.Clone(); }
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_mats.Length; i++)
-                    if (m_mats[i] != null && !m_instances.Contains(m_mats[i])) { m_mats[i] = new Material(m_mats[i]) { name = m_mats[i].name + " (Instance)" }; m_instances.Add(m_mats[i]); }
-                return (Material[])m_mats.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
     public sealed class MeshRenderer : Renderer { }
-    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
 
     public sealed class AssetBundle : Object
     {
@@ -404,19 +339,10 @@ namespace UnityEngine
             m_assets.Add(new KeyValuePair<string, Object>((path ?? "assets/" + asset.name + ext).ToLowerInvariant(), asset));
         }
         public string[] GetAllAssetNames() => m_assets.Select(a => a.Key).Distinct().ToArray();
-        public bool Contains(string name) => LoadAsset(name) != null;
         static bool Matches(string path, Object asset, string name) => string.Equals(path, name, StringComparison.OrdinalIgnoreCase) || string.Equals(asset.name, name, StringComparison.OrdinalIgnoreCase)
             || string.Equals(Path.GetFileName(path), name, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(path), name, StringComparison.OrdinalIgnoreCase);
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public Object LoadAsset(string name, Type type) => m_assets.Where(a => a.Value != null && type.IsInstanceOfType(a.Value) && Matches(a.Key, a.Value, name)).Select(a => a.Value).FirstOrDefault();
         public T[] LoadAllAssets<T>() where T : Object => m_assets.Select(a => a.Value).OfType<T>().Where(a => a != null).ToArray();
-        public Object[] LoadAllAssets() => LoadAllAssets<Object>();
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            lock (s_bundles) s_bundles.Remove(name);
-            if (unloadAllLoadedObjects) foreach (var a in m_assets) Destroy(a.Value);
-            Destroy(this);
-        }
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
     }
 
     public static class Input
@@ -20,29 +18,16 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
     }
 
     public static class Application
     {
         public static bool isBatchMode { get; set; }
-        public static bool isPlaying => true;
-        public static string productName => "valheim";
-        public static string version => "0.0.0";
-        public static string dataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
-        public static string persistentDataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity] Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("[Unity] Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Console.Error.WriteLine("[Unity] Exception: " + e);
     }
 

@@ -11,7 +11,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum Space { World, Self }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public class Object
@@ -65,7 +64,6 @@ namespace UnityEngine
         // Instantiating
         public static T Instantiate<T>(T original) where T : Object => (T)UClone(original, null, true, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)UClone(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)UClone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)UClone(original, null, true, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)UClone(original, parent, true, true, position, rotation);
 
@@ -191,10 +189,8 @@ namespace UnityEngine
             transform = (Transform)UAttachRaw(new Transform());
             foreach (var c in components) AddComponent(c);
         }
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !u_destroyed && !m_dying && (transform.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
         public void SetActive(bool value)
         {
             if (m_active == value) return;
@@ -237,7 +233,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => m_comps.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => m_comps.FirstOrDefault(type.IsInstanceOfType);
         public Component GetComponent(string type) => m_comps.FirstOrDefault(c => c.GetType().Name == type || c.GetType().FullName == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
@@ -274,17 +269,9 @@ namespace UnityEngine
         public Transform transform => u_go?.transform;
         internal override string GetName() => u_go != null ? u_go.name : base.GetName();
         internal override void SetName(string v) { if (u_go != null) u_go.name = v; else base.SetName(v); }
-        public string tag { get => u_go.tag; set => u_go.tag = value; }
-        public bool CompareTag(string t) => u_go.CompareTag(t);
         public T GetComponent<T>() => u_go.GetComponent<T>();
-        public Component GetComponent(Type type) => u_go.GetComponent(type);
-        public Component GetComponent(string type) => u_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => u_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => u_go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => u_go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => u_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => u_go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => u_go.GetComponentsInParent<T>(includeInactive);
         internal virtual void UOnActivate() { }
         internal virtual void UOnDeactivate() { }
         internal override void UOnDestroyObject() => u_go?.m_comps.Remove(this);
@@ -293,14 +280,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         internal bool u_enabled = true;
-        public bool enabled
-        {
-            get => u_enabled;
-            set { if (u_enabled == value) return; u_enabled = value; if (u_go != null && u_go.activeInHierarchy) { if (value) UOnEnabled(); else UOnDisabled(); } }
-        }
-        public bool isActiveAndEnabled => u_enabled && u_go != null && u_go.activeInHierarchy;
-        internal virtual void UOnEnabled() { }
-        internal virtual void UOnDisabled() { }
     }
 
     public class MonoBehaviour : Behaviour
@@ -308,8 +287,6 @@ namespace UnityEngine
         internal bool u_awake, u_started;
         internal override void UOnActivate() { if (!u_awake) { u_awake = true; UCall("Awake"); } if (u_enabled && !u_destroyed) UCall("OnEnable"); }
         internal override void UOnDeactivate() { if (u_enabled && u_awake) UCall("OnDisable"); }
-        internal override void UOnEnabled() { if (u_awake) UCall("OnEnable"); }
-        internal override void UOnDisabled() { if (u_awake) UCall("OnDisable"); }
         internal override void UOnDestroyObject()
         {
             if (u_awake && u_enabled && u_go != null && u_go.activeInHierarchy) UCall("OnDisable");
@@ -318,16 +295,12 @@ namespace UnityEngine
             StubHost.s_invokes.RemoveAll(i => i.target == this);
             base.UOnDestroyObject();
         }
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             if (UFindMessage(GetType(), methodName) == null) { Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called."); return; }
             StubHost.s_invokes.Add(new StubHost.Invocation { target = this, method = methodName, due = Time.time + Math.Max(0f, time), rate = repeatRate });
         }
-        public void CancelInvoke() => StubHost.s_invokes.RemoveAll(i => i.target == this);
         public void CancelInvoke(string methodName) => StubHost.s_invokes.RemoveAll(i => i.target == this && i.method == methodName);
-        public bool IsInvoking() => StubHost.s_invokes.Any(i => i.target == this);
-        public bool IsInvoking(string methodName) => StubHost.s_invokes.Any(i => i.target == this && i.method == methodName);
     }
 
     public class ScriptableObject : Object
@@ -348,21 +321,13 @@ namespace UnityEngine
         internal Quaternion m_lr = Quaternion.identity;
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
-        public Vector3 localPosition { get => m_lp; set => m_lp = value; }
         public Quaternion localRotation { get => m_lr; set => m_lr = value.normalized; }
-        public Vector3 localScale { get => m_ls; set => m_ls = value; }
-        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => m_lr = Quaternion.Euler(value); }
         public Vector3 position { get => m_parent == null ? m_lp : m_parent.TransformPoint(m_lp); set => m_lp = m_parent == null ? value : m_parent.InverseTransformPoint(value); }
         public Quaternion rotation { get => m_parent == null ? m_lr : m_parent.rotation * m_lr; set => m_lr = (m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).normalized; }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -381,14 +346,12 @@ namespace UnityEngine
             if (was != now) { if (now) gameObject.UActivate(); else gameObject.UDeactivate(); }
         }
         internal void UAttach(Transform p) { m_parent?.m_children.Remove(this); m_parent = p; p?.m_children.Add(this); }
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Transform Find(string n)
         {
             Transform cur = this;
             foreach (var part in n.Split('/')) { cur = cur.m_children.FirstOrDefault(c => c.name == part); if (cur == null) return null; }
             return cur;
         }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
         public Vector3 TransformPoint(Vector3 p) { var q = m_lr * Vector3.Scale(m_ls, p) + m_lp; return m_parent == null ? q : m_parent.TransformPoint(q); }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -397,24 +360,6 @@ namespace UnityEngine
             return new Vector3(m_ls.x != 0 ? q.x / m_ls.x : 0, m_ls.y != 0 ? q.y / m_ls.y : 0, m_ls.z != 0 ? q.z / m_ls.z : 0);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_lr * Quaternion.Euler(eulers);
-            else rotation = Quaternion.Euler(eulers) * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-    }
-
-    public sealed class RectTransform : Transform
-    {
-        public Vector2 anchoredPosition, sizeDelta, anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f);
     }
 
     public static class Resources
@@ -424,17 +369,14 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true, isTrigger;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public sealed class Rigidbody : Component
     {
-        public Vector3 velocity, angularVelocity;
+        public Vector3 velocity;
         public float mass = 1f;
-        public bool isKinematic, useGravity = true;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public bool isKinematic;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
@@ -446,22 +388,13 @@ namespace UnityEngine
     public sealed class Animator : Behaviour
     {
         readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
-        public float speed = 1f;
         public static int StringToHash(string name)
         {
             uint crc = 0xFFFFFFFF;
             foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name)) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
             return (int)~crc;
         }
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => m_params[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => m_params.TryGetValue(id, out var v) && v is bool b && b;
-        public void SetFloat(string name, float value) => m_params[StringToHash(name)] = value;
-        public float GetFloat(string name) => m_params.TryGetValue(StringToHash(name), out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_params[StringToHash(name)] = value;
-        public int GetInteger(string name) => m_params.TryGetValue(StringToHash(name), out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => m_params[StringToHash(name)] = true;
-        public void ResetTrigger(string name) => m_params.Remove(StringToHash(name));
     }
 }
