@@ -9,27 +9,10 @@ using UnityEngine;
 
 namespace ItemManager
 {
-    public enum CraftingTable { Disabled, Inventory, Workbench, Cauldron, Forge, ArtisanTable, StoneCutter, MageTable, BlackForge, FoodPreparationTable, MeadKetill, Custom }
-
-    public struct Requirement { public string itemName; public int amount; }
-    public class RequiredResourceList
-    {
-        public readonly List<Requirement> Requirements = new List<Requirement>();
-    }
-
-    public struct CraftingStationConfig { public CraftingTable Table; public string custom; }
-    public class CraftingStationList
-    {
-        public readonly List<CraftingStationConfig> Stations = new List<CraftingStationConfig>();
-    }
-
     public class Item
     {
         public static readonly List<Item> RegisteredItems = new List<Item>();
         public readonly GameObject Prefab;
-        public RequiredResourceList RequiredItems = new RequiredResourceList();
-        public readonly CraftingStationList Crafting = new CraftingStationList();
-        public int CraftAmount = 1;
         public ConfigEntryBase RecipeIsActive = null;
         public readonly List<Recipe> Recipes = new List<Recipe>();
         private ConfigEntryBase _watched;
@@ -42,36 +25,20 @@ namespace ItemManager
             RegisteredItems.Add(this);
         }
 
-        // One recipe per crafting station, enabled while RecipeIsActive is true / non-zero.
+        // The item's recipe (crafted by hand: the plug-in names no station or cost), enabled while RecipeIsActive is true / non-zero.
         internal void AddRecipes(ObjectDB db)
         {
             Recipes.Clear();
-            // An item listing no crafting station gets one recipe crafted by hand.
-            var stations = Crafting.Stations.Count > 0 ? Crafting.Stations : new List<CraftingStationConfig> { new CraftingStationConfig { Table = CraftingTable.Inventory } };
-            foreach (var station in stations.Where(s => s.Table != CraftingTable.Disabled))
-            {
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.name = "Recipe_" + Prefab.name;
-                recipe.m_item = Prefab.GetComponent<ItemDrop>();
-                recipe.m_amount = CraftAmount;
-                recipe.m_craftingStation = station.Table == CraftingTable.Inventory ? null : GameLookup.Station(station.Table == CraftingTable.Custom ? station.custom : StationPrefab(station.Table));
-                recipe.m_resources = RequiredItems.Requirements.Select(r => new Piece.Requirement { m_resItem = GameLookup.Find(r.itemName)?.GetComponent<ItemDrop>(), m_amount = r.amount })
-                    .Where(r => r.m_resItem != null).ToArray();
-                db.m_recipes.Add(recipe);
-                Recipes.Add(recipe);
-            }
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + Prefab.name;
+            recipe.m_item = Prefab.GetComponent<ItemDrop>();
+            db.m_recipes.Add(recipe);
+            Recipes.Add(recipe);
             UpdateEnabled();
             if (RecipeIsActive != null && _watched != RecipeIsActive) GameLookup.OnChange(_watched = RecipeIsActive, UpdateEnabled);
         }
 
         private void UpdateEnabled() { foreach (var recipe in Recipes) recipe.m_enabled = GameLookup.IsActive(RecipeIsActive); }
-
-        private static string StationPrefab(CraftingTable table) => table switch
-        {
-            CraftingTable.Workbench => "piece_workbench", CraftingTable.Cauldron => "piece_cauldron", CraftingTable.Forge => "forge",
-            CraftingTable.ArtisanTable => "piece_artisanstation", CraftingTable.StoneCutter => "piece_stonecutter", CraftingTable.MageTable => "piece_magetable",
-            CraftingTable.BlackForge => "blackforge", CraftingTable.FoodPreparationTable => "piece_preptable", CraftingTable.MeadKetill => "piece_MeadCauldron", _ => null
-        };
     }
 
     public static class PrefabManager
@@ -125,12 +92,6 @@ namespace ItemManager
     {
         public static GameObject Find(string name)
             => (ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null) ?? (ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null);
-
-        public static CraftingStation Station(string prefabName)
-        {
-            GameObject prefab = prefabName != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
-            return prefab != null ? prefab.GetComponent<CraftingStation>() : null;
-        }
 
         public static bool IsActive(ConfigEntryBase entry)
             => entry == null || (entry.BoxedValue is bool b ? b : Convert.ToDouble(entry.BoxedValue, CultureInfo.InvariantCulture) != 0);
