@@ -43,6 +43,8 @@ public sealed partial class GameFixture
         BundleD();
         BundleE();
         Plugin = new GameObject("BepInEx_Manager").AddComponent<ValheimCuisinePlugin>();
+        // Settings the tests change stay in memory, so the file watcher only sees edits a test makes on disk.
+        Plugin.Config.SaveOnConfigSet = false;
 
         s_prefabs = new GameObject("_Prefabs");
         s_prefabs.SetActive(false);

@@ -348,7 +348,6 @@ public class StationTests
             pieceToggle.Value = 0;
             Assert.False(recipe.m_enabled);
             Assert.False(smokehouse.m_enabled);
-            Assert.Contains("VC_ChoppedMeat_Enabled = 0", File.ReadAllText(GameFixture.ConfigPath));
         }
         finally { itemToggle.Value = pieceToggle.Value = 1; }
         Assert.True(recipe.m_enabled && smokehouse.m_enabled);
