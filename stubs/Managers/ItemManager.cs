@@ -17,11 +17,9 @@ namespace ItemManager
         public readonly List<Recipe> Recipes = new List<Recipe>();
         private ConfigEntryBase _watched;
 
-        public Item(AssetBundle bundle, string prefabName) : this(PrefabManager.RegisterPrefab(bundle, prefabName, true), true) { }
-        public Item(GameObject prefab, bool skipRegistering = false)
+        public Item(AssetBundle bundle, string prefabName)
         {
-            if (!skipRegistering) PrefabManager.RegisterPrefab(prefab, true);
-            Prefab = prefab;
+            Prefab = PrefabManager.RegisterPrefab(bundle, prefabName);
             RegisteredItems.Add(this);
         }
 
@@ -44,17 +42,14 @@ namespace ItemManager
     public static class PrefabManager
     {
         public static readonly List<GameObject> ObjectDBPrefabs = new List<GameObject>();
-        public static readonly List<GameObject> ZnetOnlyPrefabs = new List<GameObject>();
 
         static PrefabManager() => new Harmony("stubs.itemmanager").CreateClassProcessor(typeof(Patches)).Patch();
 
         public static AssetBundle RegisterAssetBundle(string assetBundleFileName, string folderName = "assets") => AssetBundle.ForName(assetBundleFileName);
-        public static GameObject RegisterPrefab(AssetBundle assets, string prefabName, bool addToObjectDb = false)
-            => RegisterPrefab(assets.LoadAsset<GameObject>(prefabName) ?? throw new InvalidOperationException($"Prefab '{prefabName}' is not in asset bundle '{assets.name}'."), addToObjectDb);
-        public static GameObject RegisterPrefab(GameObject prefab, bool addToObjectDb = false)
+        public static GameObject RegisterPrefab(AssetBundle assets, string prefabName)
         {
-            var list = addToObjectDb ? ObjectDBPrefabs : ZnetOnlyPrefabs;
-            if (!list.Contains(prefab)) list.Add(prefab);
+            GameObject prefab = assets.LoadAsset<GameObject>(prefabName) ?? throw new InvalidOperationException($"Prefab '{prefabName}' is not in asset bundle '{assets.name}'.");
+            if (!ObjectDBPrefabs.Contains(prefab)) ObjectDBPrefabs.Add(prefab);
             return prefab;
         }
 
@@ -76,13 +71,13 @@ namespace ItemManager
             [HarmonyPatch(typeof(ZNetScene), "Awake"), HarmonyPrefix, HarmonyPriority(Priority.First)]
             private static void ZNetSceneAwakePrefix(ZNetScene __instance)
             {
-                foreach (var prefab in ObjectDBPrefabs.Concat(ZnetOnlyPrefabs)) GameLookup.AddPrefab(__instance, prefab);
+                foreach (var prefab in ObjectDBPrefabs) GameLookup.AddPrefab(__instance, prefab);
             }
 
             [HarmonyPatch(typeof(ZNetScene), "Awake"), HarmonyPostfix, HarmonyPriority(Priority.First)]
             private static void ZNetSceneAwakePostfix(ZNetScene __instance)
             {
-                foreach (var prefab in ObjectDBPrefabs.Concat(ZnetOnlyPrefabs)) GameLookup.NamePrefab(__instance, prefab);
+                foreach (var prefab in ObjectDBPrefabs) GameLookup.NamePrefab(__instance, prefab);
             }
         }
     }
