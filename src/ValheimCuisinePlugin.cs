@@ -656,14 +656,14 @@ namespace ValheimCuisine
             BombSpawnRadius = config("Creature Bombs", "Spawn Radius", 2.5f,
                 new ConfigDescription("Radius of the ring the creatures spawn in.", new AcceptableValueRange<float>(0f, 10f)));
             BombSpawnRandomRotation = config("Creature Bombs", "Random Rotation", true, "If on, spawned creatures face a random direction.");
-            NiflheimrBombCreatures = config("Creature Bombs", "Niflheimr Bomb Creatures", "Wolf:2:1:2,Fenring:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
-            NiflheimrBombRandomizeLevels = config("Creature Bombs", "Niflheimr Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
-            BloodmoonBombCreatures = config("Creature Bombs", "Bloodmoon Bomb Creatures", "Skeleton:3,Ghost:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
-            BloodmoonBombRandomizeLevels = config("Creature Bombs", "Bloodmoon Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
-            HordeBombCreatures = config("Creature Bombs", "Horde Bomb Creatures", "Greydwarf:4,Greydwarf_Elite:1", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
-            HordeBombRandomizeLevels = config("Creature Bombs", "Horde Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
-            CustomBombCreatures = config("Creature Bombs", "Custom Bomb Creatures", "Boar:3", "Creatures as Prefab:Count[:MinLevel[:MaxLevel]], comma-separated.");
-            CustomBombRandomizeLevels = config("Creature Bombs", "Custom Bomb Randomize Levels", true, "If on, levels are rolled between min and max.");
+            NiflheimrBombCreatures = config("Creature Bombs", "Niflheimr Bomb Creatures", "Wolf:2:2,Fenring:1", "Creatures as Prefab:Count[:Level] (level 1-3), comma-separated.");
+            NiflheimrBombRandomizeLevels = config("Creature Bombs", "Niflheimr Bomb Randomize Levels", true, "If on, each creature's level is rolled from 1 up to its level.");
+            BloodmoonBombCreatures = config("Creature Bombs", "Bloodmoon Bomb Creatures", "Skeleton:3,Ghost:1", "Creatures as Prefab:Count[:Level] (level 1-3), comma-separated.");
+            BloodmoonBombRandomizeLevels = config("Creature Bombs", "Bloodmoon Bomb Randomize Levels", true, "If on, each creature's level is rolled from 1 up to its level.");
+            HordeBombCreatures = config("Creature Bombs", "Horde Bomb Creatures", "Greydwarf:4,Greydwarf_Elite:1", "Creatures as Prefab:Count[:Level] (level 1-3), comma-separated.");
+            HordeBombRandomizeLevels = config("Creature Bombs", "Horde Bomb Randomize Levels", true, "If on, each creature's level is rolled from 1 up to its level.");
+            CustomBombCreatures = config("Creature Bombs", "Custom Bomb Creatures", "Boar:3", "Creatures as Prefab:Count[:Level] (level 1-3), comma-separated.");
+            CustomBombRandomizeLevels = config("Creature Bombs", "Custom Bomb Randomize Levels", true, "If on, each creature's level is rolled from 1 up to its level.");
 
             GrimpyBoxConversionTime = config("Grimpy's Box", "Conversion Time", 60f, "Seconds between two conversions.");
             GrimpyBoxConversionItems = config("Grimpy's Box", "Conversion Items", "Copper:20:1,Tin:20:1,Bronze:10:1",
@@ -703,11 +703,16 @@ namespace ValheimCuisine
                 {
                     PieceManager.BuildPiece piece = new PieceManager.BuildPiece(bundle, prefab.name);
                     piece.RecipeIsActive = CreateRecipeToggle(piece);
+                    if (prefab.GetComponent<Plant>() != null) piece.Tool.Add("Cultivator");
                     if (prefab.GetComponentsInChildren<Transform>(true).Any(t => t.name == "QuernTop")) QuernSpin.Attach(piece.Prefab);
                 }
                 else if (prefab.GetComponent<Location>() != null)
                 {
                     LocationNetViewFix.Track(prefab);
+                }
+                else
+                {
+                    ItemManager.PrefabManager.RegisterPrefab(bundle, prefab.name);
                 }
             }
             ModAudio.Initialize(bundle);

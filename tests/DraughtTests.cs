@@ -11,7 +11,14 @@ namespace ValheimCuisine.Tests;
 
 public sealed partial class GameFixture
 {
-    // The draughts' items, effects and spawned prefabs as the game and the plug-in's bundle hold them.
+    // The bundle's elixir, lightning, roar sounds and roar vfx.
+    static partial void BundleB()
+    {
+        Item("VC_FulingBerserkerElixir").m_itemData.m_shared.m_maxStackSize = 50;
+        foreach (string name in new[] { "VC_lightningAOE", "VC_vfx_Hamask", "VC_sfx_BerserkergangMale", "VC_sfx_BerserkergangFemale" }) Prefab(name);
+    }
+
+    // The draughts' items, creatures and effects as the game holds them.
     static partial void ContentB()
     {
         ItemDrop coins = Item("Coins");
@@ -20,8 +27,7 @@ public sealed partial class GameFixture
         ItemDrop ruby = Item("Ruby");
         ruby.m_itemData.m_shared.m_value = 20;
         ruby.m_itemData.m_shared.m_maxStackSize = 50;
-        foreach (string name in new[] { "Dandelion", "Amber", "TrophyBoar", "VC_FulingBerserkerElixir" }) Item(name).m_itemData.m_shared.m_maxStackSize = 50;
-        foreach (string name in new[] { "VC_lightningAOE", "VC_vfx_Hamask", "VC_sfx_BerserkergangMale", "VC_sfx_BerserkergangFemale" }) Prefab(name);
+        foreach (string name in new[] { "Dandelion", "Amber", "TrophyBoar" }) Item(name).m_itemData.m_shared.m_maxStackSize = 50;
         GameObject draugr = Prefab("Draugr");
         Character character = draugr.AddComponent<Character>();
         character.m_faction = Character.Faction.Undead;
@@ -521,7 +527,10 @@ public class DraughtTests : DraughtTestBase
         float hurt = enemy.GetHealth();
         Assert.True(hurt < 100f);
 
-        shield.m_damage = shield.m_totalAbsorbDamage + 1f;
+        float hp = P.GetHealth();
+        P.Damage(new HitData { m_damage = { m_slash = shield.m_totalAbsorbDamage / 2f } });
+        Assert.Equal(hp, P.GetHealth());
+        P.Damage(new HitData { m_damage = { m_slash = shield.m_totalAbsorbDamage / 2f + 1f } });
         GameFixture.Run(2f);
         Assert.Equal(hurt, enemy.GetHealth());
     }

@@ -84,9 +84,10 @@ public sealed partial class GameFixture
         });
     }
 
-    /// <summary>A prefab under an inactive holder, placed into ZNetScene as the game's content.</summary>
+    /// <summary>A prefab under an inactive holder, placed into ZNetScene as the game's content; the plug-in's own (VC_…) go into its bundle (Bundle* parts).</summary>
     public static GameObject Prefab(string name)
     {
+        if (name.StartsWith("VC_")) return BundlePrefab(name);
         GameObject go = new GameObject(name);
         go.transform.SetParent(s_prefabs.transform);
         s_content.Add(go);
@@ -123,7 +124,8 @@ public sealed partial class GameFixture
         return drop;
     }
 
-    public static ItemDrop GetItem(string name) => s_content.First(go => go.name == name).GetComponent<ItemDrop>();
+    public static ItemDrop GetItem(string name) =>
+        (s_content.FirstOrDefault(go => go.name == name) ?? AssetBundle.ForName("valheimcuisine").LoadAsset<GameObject>(name)).GetComponent<ItemDrop>();
 
     /// <summary>Advances the host's time by whole frames.</summary>
     public static void Run(float seconds, float dt = 0.05f)

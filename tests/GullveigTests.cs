@@ -123,16 +123,20 @@ public class GullveigTests : DraughtTestBase
         Assert.Equal("Gullveig takes her tithe: 10 Coins, 4 Ruby", MessageHud.LastMessage);
     }
 
-    [Fact]
-    public void Tithe_DyingUnderTheEffect_TakesItOnce()
+    [Theory]
+    [InlineData(true, 90)]
+    [InlineData(false, 100)]
+    public void Tithe_DyingUnderTheEffect_TakesItOnce_OrNotAtAllWhenTitheOnDeathIsOff(bool titheOnDeath, int coins)
     {
+        Set(Entry<bool>(Tithe, "Tithe On Death"), titheOnDeath);
         Give("Coins", 100);
         Drink(Gullveig);
         GameFixture.Run(0.1f);
         P.Damage(new HitData { m_damage = { m_damage = 1000f } });
         Assert.True(P.IsDead());
         Assert.False(P.GetSEMan().HaveStatusEffect(Hash(Gullveig)));
-        Assert.Equal(90, Carried("Coins"));
+        Inventory grave = Live("Player_tombstone").Single().GetComponent<Container>().GetInventory();
+        Assert.Equal(coins, Carried("Coins") + grave.CountItems("$item_coins"));
     }
 
     [Fact]

@@ -14,10 +14,13 @@ namespace ValheimCuisine.Tests;
 
 public sealed partial class GameFixture
 {
-    // Before the plug-in starts: the bundle's ground of Fertilized Soil, and in the player's settings file the
-    // soil settings as an older version of the plug-in wrote them.
+    // Before the plug-in starts: the bundle's ground of Fertilized Soil, soil ingredients and toadstool crop, and in the
+    // player's settings file the soil settings as an older version of the plug-in wrote them.
     static partial void BundleD()
     {
+        foreach (string name in new[] { "VC_BoneMeal", "VC_SporebarkDust", "VC_AncientBarkFlour", "VC_LandvidiRoots", "VC_PurifiedEssence", "VC_HvergelmirDrops", "VC_Toadstool" })
+            Item(name);
+        Sapling("VC_Sapling_Toadstool", "Toadstool sapling", "VC_Toadstool", "VC_Toadstool", Heightmap.Biome.None);
         Texture2D ground = new Texture2D(16, 16) { name = "VC_Tex_FertilizedSoil" };
         ground.SetPixels32(SoilTests.Pattern(16, 16, 40));
         AssetBundle.ForName("valheimcuisine").Add(ground);
@@ -33,9 +36,8 @@ public sealed partial class GameFixture
         File.WriteAllBytes(Path.Combine(folder, "GoldenLoam_ground.png"), SoilTests.Png(4, 4, 10));
         File.WriteAllBytes(Path.Combine(folder, "GoldenLoam_icon.png"), SoilTests.Png(8, 8, 90));
 
-        foreach (string name in new[] { "VC_BoneMeal", "Coal", "VC_SporebarkDust", "Ooze", "Guck", "VC_AncientBarkFlour", "VC_LandvidiRoots",
-                     "VC_PurifiedEssence", "VC_HvergelmirDrops", "Crystal", "Sap", "YmirRemains", "Barley", "VC_Toadstool", "Mushroom",
-                     "MushroomJotunPuffs", "MushroomMagecap", "Carrot", "CarrotSeeds" })
+        foreach (string name in new[] { "Coal", "Ooze", "Guck", "Crystal", "Sap", "YmirRemains", "Barley", "Mushroom", "MushroomJotunPuffs", "MushroomMagecap",
+                     "Carrot", "CarrotSeeds" })
             if (!s_content.Any(go => go.name == name)) Item(name);
         GetItem("MushroomMagecap").m_itemData.m_shared.m_foodEitr = 25f;
         GetItem("MushroomJotunPuffs").m_itemData.m_shared.m_name = "$item_jotunpuffs";
@@ -59,14 +61,13 @@ public sealed partial class GameFixture
         pieces.m_pieces.Add(Sapling("sapling_carrot", "Carrot sapling", "Carrot", "CarrotSeeds", Heightmap.Biome.None));
         pieces.m_pieces.Add(Sapling("sapling_barley", "Barley sapling", "Barley", "Barley", Heightmap.Biome.Plains));
         pieces.m_pieces.Add(Sapling("sapling_magecap", "Magecap sapling", "MushroomMagecap", "MushroomMagecap", Heightmap.Biome.Mistlands));
-        pieces.m_pieces.Add(Sapling("VC_Sapling_Toadstool", "Toadstool sapling", "VC_Toadstool", "VC_Toadstool", Heightmap.Biome.None));
         Item("Cultivator").m_itemData.m_shared.m_buildPieces = pieces;
     }
 
-    // A sapling piece (grows in 22 s, on cultivated ground, in its biome) that grows into a pickable crop.
+    // A sapling piece (grows in 22 s, on cultivated ground, in its biome) that grows into a pickable crop; the plug-in's own in its bundle.
     static GameObject Sapling(string name, string displayName, string crop, string seed, Heightmap.Biome onlyInBiome)
     {
-        GameObject grown = Prefab("Pickable_" + crop);
+        GameObject grown = name.StartsWith("VC_") ? BundlePrefab("Pickable_" + crop) : Prefab("Pickable_" + crop);
         grown.AddComponent<ZNetView>();
         grown.AddComponent<Collider>();
         grown.AddComponent<Pickable>().m_itemPrefab = GetItem(crop).gameObject;
@@ -113,6 +114,7 @@ public class SoilTests : IDisposable
             if (go != null && go.transform.parent == null && Utils.LengthXZ(go.transform.position - Area) < 40f) Object.Destroy(go);
         GameFixture.Player.m_placementGhost = null;
         GameFixture.Player.m_buildPieces = null;
+        GameFixture.Player.GetInventory().m_inventory.Clear();
     }
 
     // ---- Helpers --------------------------------------------------------------------------------
@@ -170,11 +172,14 @@ public class SoilTests : IDisposable
     }
     void Set<T>(string section, string key, T value) => Set(Entry<T>(section, key), value);
 
-    // The player selects the piece in the Cultivator, the ghost stands at the spot (updated as each frame does), and they place it.
-    static bool Place(string prefab, Vector3 pos, out Player.PlacementStatus ghostStatus)
+    // The player, carrying the piece's cost unless told otherwise, selects it in the Cultivator, the ghost stands at the spot
+    // (updated as each frame does), and they place it.
+    static bool Place(string prefab, Vector3 pos, out Player.PlacementStatus ghostStatus, bool carryCost = true)
     {
         Player player = GameFixture.Player;
         Piece piece = PieceOf(prefab);
+        Assert.Contains(piece.gameObject, Cultivator.m_pieces);
+        if (carryCost) foreach (Piece.Requirement r in piece.m_resources) Assert.True(player.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount));
         player.m_buildPieces = Cultivator;
         player.m_buildPieces.m_selectedPiece = Cultivator.m_pieces.IndexOf(piece.gameObject);
         GameObject ghost = new GameObject("ghost");
@@ -260,6 +265,21 @@ public class SoilTests : IDisposable
         Assert.Equal(3, Markers().Single().GetZDO().GetInt("VC_SoilIdx"));
         Place("cultivate_v2", At(0, 0));
         Assert.Empty(Markers());
+    }
+
+    [Fact]
+    public void PlacingASoil_NeedsItsCostCarried_TakesIt_AndAHiddenSoilCannotBePlaced()
+    {
+        Assert.False(Place("VC_Soil_Fertilized", At(0, 0), out _, carryCost: false));
+        Assert.Equal("$msg_missingrequirement", MessageHud.LastMessage);
+        Assert.Empty(Markers());
+
+        Assert.True(Place("VC_Soil_Fertilized", At(0, 0)));
+        Assert.Empty(GameFixture.Player.GetInventory().GetAllItems());
+
+        Set("Fertilized Soil", "Enabled", false);
+        Assert.False(Place("VC_Soil_Fertilized", At(10, 0)));
+        Assert.Single(Markers());
     }
 
     // ---- D3 placement rules ----------------------------------------------------------------------

@@ -10,7 +10,7 @@ namespace ValheimCuisine.Tests;
 /// <summary>Area C content: the stations, creatures and items the game or the plug-in's bundle would hold.</summary>
 public sealed partial class GameFixture
 {
-    static GameObject s_smokehouse;
+    static GameObject s_smokehouse, s_dryingHook;
 
     static partial void BundleC()
     {
@@ -29,6 +29,27 @@ public sealed partial class GameFixture
         GameObject fuel = new GameObject("fuel");
         fuel.transform.SetParent(s_smokehouse.transform);
         house.m_addFuelSwitch = fuel.AddComponent<Switch>();
+
+        foreach (string name in new[] { "VC_Stockfish", "VC_UnfermentedSkyr", "VC_Skyr", "VC_DvergrTonicBase", "VC_DvergrTonic", "VC_BirdMeat", "VC_BlueMushroom",
+                     "VC_LoxMilk", "VC_MilkinBucket" })
+            Item(name).m_itemData.m_shared.m_maxStackSize = 50;
+        foreach (string name in new[] { "VC_FoodBarrel1", "VC_DvergrCauldron" }) Net(name).AddComponent<Fermenter>();
+
+        s_dryingHook = Net("VC_DryingHook");
+        CookingStation rack = s_dryingHook.AddComponent<CookingStation>();
+        rack.m_slots = new[] { new GameObject("slot0").transform };
+        rack.m_slots[0].SetParent(s_dryingHook.transform);
+
+        Container box = Net("VC_VolvaCauldron_ext4").AddComponent<Container>();
+        box.m_name = "$piece_vc_volvacauldron_ext4";
+        box.m_width = 4;
+
+        GameObject shrine = Net("VC_Freydis");
+        shrine.AddComponent<Piece>().m_name = "$piece_vc_freydis";
+        new GameObject("SpawnPoint").transform.SetParent(shrine.transform);
+
+        foreach (string name in new[] { "VC_HordeBomb_projectile", "VC_CustomBomb_projectile" }) Net(name).AddComponent<Projectile>();
+        foreach (string name in new[] { "VC_sfx_ChefTableCraft", "VC_sfx_gui_craftitem_workbench_end", "VC_sfx_LoxMilking" }) Prefab(name);
     }
 
     static partial void ContentC()
@@ -39,31 +60,14 @@ public sealed partial class GameFixture
             drop.m_itemData.m_shared.m_maxStackSize = maxStack;
             return drop;
         }
-        foreach (string name in new[] { "Entrails", "BoneFragments", "Copper", "Ectoplasm", "Wood", "FineWood", "Coal", "FishRaw", "VC_Stockfish",
-                     "VC_UnfermentedSkyr", "VC_Skyr", "VC_DvergrTonicBase", "VC_DvergrTonic", "Feathers", "VC_BirdMeat", "VC_BlueMushroom",
-                     "VC_LoxMilk", "VC_MilkinBucket", "Resin", "TrophyDeer" })
+        foreach (string name in new[] { "Entrails", "BoneFragments", "Copper", "Ectoplasm", "Wood", "FineWood", "Coal", "FishRaw", "Feathers", "Resin", "TrophyDeer" })
             Need(name);
         s_smokehouse.GetComponent<CookingStation>().m_fuelItem = GetItem("Wood");
-
-        foreach (string name in new[] { "VC_FoodBarrel1", "VC_DvergrCauldron" }) Net(name).AddComponent<Fermenter>();
-
-        GameObject hook = Net("VC_DryingHook");
-        CookingStation rack = hook.AddComponent<CookingStation>();
-        rack.m_slots = new[] { new GameObject("slot0").transform };
-        rack.m_slots[0].SetParent(hook.transform);
-        rack.m_overCookedItem = GetItem("Coal");
+        s_dryingHook.GetComponent<CookingStation>().m_overCookedItem = GetItem("Coal");
 
         GameObject table = Prefab("cauldron_ext3_butchertable");
         table.AddComponent<Piece>().m_name = "$piece_cauldron_ext3_butchertable";
         table.AddComponent<StationExtension>();
-
-        Container box = Net("VC_VolvaCauldron_ext4").AddComponent<Container>();
-        box.m_name = "$piece_vc_volvacauldron_ext4";
-        box.m_width = 4;
-
-        GameObject shrine = Net("VC_Freydis");
-        shrine.AddComponent<Piece>().m_name = "$piece_vc_freydis";
-        new GameObject("SpawnPoint").transform.SetParent(shrine.transform);
 
         foreach (string bird in new[] { "Crow", "Seagal", "AshCrow" })
         {
@@ -84,7 +88,6 @@ public sealed partial class GameFixture
             go.AddComponent<MonsterAI>().m_sleeping = true;
             go.AddComponent<CharacterDrop>();
         }
-        foreach (string name in new[] { "VC_HordeBomb_projectile", "VC_CustomBomb_projectile" }) Net(name).AddComponent<Projectile>();
     }
 
     static GameObject Net(string name)
@@ -234,6 +237,8 @@ public class StationTests
     {
         CraftingStation prefab = ZNetScene.instance.GetPrefab("cauldron_ext3_butchertable").GetComponent<CraftingStation>();
         Assert.Equal(Skills.SkillType.Cooking, prefab.m_craftingSkill);
+        Assert.Equal(new[] { "VC_sfx_ChefTableCraft", "VC_sfx_gui_craftitem_workbench_end" },
+            new[] { prefab.m_craftItemEffects, prefab.m_craftItemDoneEffects }.Select(e => e.m_effectPrefabs.Single().m_prefab?.name));
         GameObject table = CWorld.Spawn("cauldron_ext3_butchertable", new Vector3(0, 0, 1));
         try
         {
@@ -325,6 +330,7 @@ public class StationTests
             Assert.False(box.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 1));
             Assert.Empty(box.GetInventory().GetAllItems());
             Assert.Equal("Grimpy only accepts items he can convert", MessageHud.LastMessage);
+            Assert.StartsWith("Grimpy's Box ( ", box.GetHoverText());
             Assert.EndsWith("\n<color=yellow>Empty</color>\n<color=yellow>Conversion time:</color> 60s", box.GetHoverText());
         }
         finally { CWorld.Remove(box); }
@@ -342,14 +348,20 @@ public class StationTests
         Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "VC_ChoppedMeat");
         Piece smokehouse = ZNetScene.instance.GetPrefab("VC_SmokehouseWood").GetComponent<Piece>();
         Assert.True(recipe.m_enabled && smokehouse.m_enabled);
+        InventoryGui.instance.m_craftRecipe = recipe;
         try
         {
             itemToggle.Value = 0;
             pieceToggle.Value = 0;
-            Assert.False(recipe.m_enabled);
             Assert.False(smokehouse.m_enabled);
+            InventoryGui.instance.DoCrafting(CWorld.Player);
+            Assert.Equal(0, CWorld.Count("VC_ChoppedMeat"));
         }
         finally { itemToggle.Value = pieceToggle.Value = 1; }
-        Assert.True(recipe.m_enabled && smokehouse.m_enabled);
+        Assert.True(smokehouse.m_enabled);
+        InventoryGui.instance.DoCrafting(CWorld.Player);
+        Assert.Equal(1, CWorld.Count("VC_ChoppedMeat"));
+        InventoryGui.instance.m_craftRecipe = null;
+        CWorld.Clear("VC_ChoppedMeat", "Entrails", "BoneFragments");
     }
 }

@@ -91,6 +91,7 @@ public class WorldTests
             Assert.EndsWith("\n[<color=yellow><b>E</b></color>] Milk", tameable.GetHoverText());
             PressMilkingKey();
             Assert.Equal("You milked the Lox", MessageHud.LastMessage);
+            Assert.Single(UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None), go => Utils.GetPrefabName(go) == "VC_sfx_LoxMilking");
             Assert.Equal(5, CWorld.Count("VC_LoxMilk"));
             Assert.EndsWith("\n<color=orange>No milk yet</color>", tameable.GetHoverText());
 

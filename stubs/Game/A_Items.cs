@@ -194,6 +194,7 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character) => m_character = character;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public virtual void OnDamaged(HitData hit, Character attacker) { }
     public void ResetTime() => m_time = 0f;
     public virtual void Stop() { }
 }
@@ -226,6 +227,13 @@ public class SE_Shield : StatusEffect
 {
     public float m_absorbDamage = 100f, m_damage, m_totalAbsorbDamage;
     public override void Setup(Character character) { base.Setup(character); m_totalAbsorbDamage = m_absorbDamage; m_damage = 0f; }
+    // The shield takes the whole hit and breaks once the damage taken passes what it absorbs.
+    public override void OnDamaged(HitData hit, Character attacker)
+    {
+        m_damage += hit.GetTotalDamage();
+        hit.m_damage.Modify(0f);
+    }
+    public override bool IsDone() => m_damage > m_totalAbsorbDamage || base.IsDone();
 }
 
 public class SEMan
@@ -262,6 +270,7 @@ public class SEMan
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
+    public void OnDamaged(HitData hit, Character attacker) { foreach (var se in m_statusEffects.ToList()) se.OnDamaged(hit, attacker); }
     public void Update(ZDO zdo, float dt)
     {
         foreach (var se in m_statusEffects.ToList()) se.UpdateStatusEffect(dt);

@@ -97,16 +97,12 @@ public class InventoryGui : MonoBehaviour
         if (m_currentContainer != null) m_currentContainer.m_inUse = false;
         m_currentContainer = null;
     }
-    // Crafting the selected recipe: its resources are taken and its item is added.
+    // Crafting the selected recipe, if enabled: its resources are taken and its item is added.
     public void DoCrafting(Player player)
     {
-        if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
-        Inventory inventory = player.GetInventory();
-        foreach (Piece.Requirement r in m_craftRecipe.m_resources)
-            if (r.m_resItem != null && inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return;
-        foreach (Piece.Requirement r in m_craftRecipe.m_resources)
-            if (r.m_resItem != null) inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
-        inventory.AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount);
+        if (m_craftRecipe == null || m_craftRecipe.m_item == null || !m_craftRecipe.m_enabled || !player.HaveRequirements(m_craftRecipe.m_resources)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources);
+        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount);
     }
 }
 

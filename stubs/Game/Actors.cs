@@ -73,6 +73,7 @@ public class Character : MonoBehaviour, IDestructible
         m_lastHit = hit;
         Character attacker = hit.GetAttacker();
         if (attacker != null && attacker == Player.m_localPlayer) m_localPlayerHasHit = true;
+        m_seman.OnDamaged(hit, attacker);
         ApplyDamage(hit, true, true);
     }
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects)
@@ -175,7 +176,22 @@ public class Player : Humanoid
     {
         if (this == m_localPlayer) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
-    public override void OnDeath() => m_seman.RemoveAllStatusEffects();
+    // As the game: the carried items go into a tombstone (a container) before the status effects are removed.
+    public override void OnDeath()
+    {
+        CreateTombStone();
+        m_seman.RemoveAllStatusEffects();
+    }
+    public void CreateTombStone()
+    {
+        if (m_inventory.GetAllItems().Count == 0) return;
+        GameObject grave = new GameObject("Player_tombstone");
+        grave.transform.position = transform.position;
+        Container tombstone = grave.AddComponent<Container>();
+        tombstone.m_inventory = new Inventory("Grave", null, m_inventory.m_width, m_inventory.m_height);
+        tombstone.m_inventory.m_inventory.AddRange(m_inventory.m_inventory);
+        m_inventory.m_inventory.Clear();
+    }
     public bool StartEmote(string emote, bool oneshot = true)
     {
         if (IsDead() || !m_nview.IsValid()) return false;
@@ -207,7 +223,7 @@ public class Player : Humanoid
     public bool HaveEitr(float amount = 0f) => amount <= 0f || m_eitr >= amount;
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 
-    // Building: the ghost is checked against the piece's biome; placing instantiates the piece.
+    // Building: the ghost is checked against the piece's biome; an enabled piece is placed and paid for with its resources (unless building is free).
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         Piece piece = m_placementGhost != null ? m_placementGhost.GetComponent<Piece>() : null;
@@ -220,9 +236,18 @@ public class Player : Humanoid
     public bool TryPlacePiece(Piece piece)
     {
         UpdatePlacementGhost(false);
-        if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) return false;
+        if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid || !piece.m_enabled) return false;
+        bool free = PlacementCostDisabled || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()));
+        if (!free && !HaveRequirements(piece.m_resources)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
+        if (!free) ConsumeResources(piece.m_resources);
         return true;
+    }
+    public bool HaveRequirements(Piece.Requirement[] resources) =>
+        resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+    public void ConsumeResources(Piece.Requirement[] requirements)
+    {
+        foreach (Piece.Requirement r in requirements) if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
     }
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) => Instantiate(piece.gameObject, pos, rot);
 }

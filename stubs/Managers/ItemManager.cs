@@ -1,4 +1,4 @@
-// Stand-in for ItemManager (with PrefabManager): the plug-in's items go into ObjectDB (prefab + recipe) and ZNetScene as the game wakes.
+// Stand-in for ItemManager (with PrefabManager): the plug-in's registered prefabs go into ZNetScene, its items also into ObjectDB (prefab + recipe), as the game wakes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,7 +59,7 @@ namespace ItemManager
             [HarmonyPatch(typeof(ObjectDB), "Awake"), HarmonyPrefix, HarmonyPriority(Priority.First)]
             private static void ObjectDBAwakePrefix(ObjectDB __instance)
             {
-                foreach (var prefab in ObjectDBPrefabs) if (!__instance.m_items.Contains(prefab)) __instance.m_items.Add(prefab);
+                foreach (var prefab in ObjectDBPrefabs) if (prefab.GetComponent<ItemDrop>() != null && !__instance.m_items.Contains(prefab)) __instance.m_items.Add(prefab);
             }
 
             [HarmonyPatch(typeof(ObjectDB), "Awake"), HarmonyPostfix, HarmonyPriority(Priority.First)]

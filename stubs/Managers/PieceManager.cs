@@ -1,4 +1,4 @@
-// Stand-in for PieceManager: the plug-in's build pieces go into ZNetScene and the Hammer's piece table as the game wakes, enabled by their toggle.
+// Stand-in for PieceManager: the plug-in's build pieces go into ZNetScene and their tools' piece tables as the game wakes, enabled by their toggle.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
@@ -13,6 +13,7 @@ namespace PieceManager
         public static readonly List<BuildPiece> RegisteredPieces = new List<BuildPiece>();
         public readonly GameObject Prefab;
         public ConfigEntryBase RecipeIsActive = null;
+        public readonly List<string> Tool = new List<string>();
         private ConfigEntryBase _watched;
 
         static BuildPiece() => new Harmony("stubs.piecemanager").CreateClassProcessor(typeof(Patches)).Patch();
@@ -23,13 +24,16 @@ namespace PieceManager
             RegisteredPieces.Add(this);
         }
 
-        // The enabled flag on the Piece, and the prefab in the Hammer's piece table (the plug-in names no other tool).
+        // The enabled flag on the Piece, and the prefab in the piece table of each of its tools (the Hammer when none is named).
         internal void Apply()
         {
             Piece piece = Prefab.GetComponent<Piece>();
             if (piece != null) piece.m_enabled = GameLookup.IsActive(RecipeIsActive);
-            PieceTable table = GameLookup.Find("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
-            if (table != null && !table.m_pieces.Contains(Prefab)) table.m_pieces.Add(Prefab);
+            foreach (string tool in Tool.Count > 0 ? Tool : new List<string> { "Hammer" })
+            {
+                PieceTable table = GameLookup.Find(tool)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+                if (table != null && !table.m_pieces.Contains(Prefab)) table.m_pieces.Add(Prefab);
+            }
             if (RecipeIsActive != null && _watched != RecipeIsActive) GameLookup.OnChange(_watched = RecipeIsActive, () => { if (piece != null) piece.m_enabled = GameLookup.IsActive(RecipeIsActive); });
         }
 
