@@ -860,10 +860,11 @@ namespace ValheimCuisine
                 piece.m_resources = requirements;
                 piece.m_enabled = soil.Enabled.Value && costOk;
                 piece.m_description = BuildDescription(soil);
-                // Only while enabled, and only once per distinct problem.
+                // Only while enabled, and only once per distinct problem. A pass that does not log
+                // records no problem, so a later pass that logs still warns of it.
                 if (!costOk && soil.Enabled.Value && logProblems && soil.LastCostProblem != problem)
                     Warn(soil.DisplayName + " is hidden: " + problem);
-                soil.LastCostProblem = costOk ? null : problem;
+                if (logProblems || costOk) soil.LastCostProblem = costOk ? null : problem;
             }
         }
 

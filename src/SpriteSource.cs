@@ -13,7 +13,11 @@ internal static class SpriteSource
         rgba = null;
         Texture texture = sprite.texture;
         if (texture == null || texture.width <= 0 || texture.height <= 0) { message = "the sprite has no texture"; return false; }
-        return TryRead(texture, sprite.textureRect, size, size, sprite.name, out rgba, out message);
+        Rect rect;
+        // A tightly packed sprite has no texture rectangle, and reading it throws.
+        try { rect = sprite.textureRect; }
+        catch (System.Exception e) { message = "'" + sprite.name + "': " + e.GetType().Name + ": " + e.Message; return false; }
+        return TryRead(texture, rect, size, size, sprite.name, out rgba, out message);
     }
 
     /// <summary>Scales a rectangle of any texture to a <c>targetWidth</c>x<c>targetHeight</c> block of RGBA. <paramref name="label"/> goes into

@@ -4,6 +4,7 @@ using HarmonyLib;
 using ServerSync;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -589,9 +590,9 @@ namespace ValheimCuisine
                     string inputName = parts[0].Trim();
                     string outputName = parts[1].Trim();
 
-                    // The cook time is parsed with the current culture's number format, and no
-                    // range check is applied.
-                    if (!float.TryParse(parts[2].Trim(), out float cookTime))
+                    // The cook time is parsed with the invariant number format, so "2.5" reads the
+                    // same on every locale, and no range check is applied.
+                    if (!float.TryParse(parts[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float cookTime))
                     {
                         ValheimCuisineLogger.LogWarning($"[Conversions] Invalid cook time for {stationName}: {parts[2]}");
                         continue;

@@ -5,6 +5,7 @@ using System;
 using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace ValheimCuisine;
@@ -114,6 +115,8 @@ public partial class ValheimCuisinePlugin : BaseUnityPlugin
             // The matching stacks are materialised with ToList before any RemoveItem call, so the
             // loop does not enumerate a sequence that the removals change.
             var itemsToRemove = items.Where(i => GetItemPrefabName(i) == itemPrefabName).ToList();
+            ItemDrop.ItemData taken = itemToConvert.Clone();
+            taken.m_stack = conversionData.RequiredAmount;
             foreach (var item in itemsToRemove)
             {
                 // Takes from stacks in order until the requirement is met: with 10 required and
@@ -140,6 +143,8 @@ public partial class ValheimCuisinePlugin : BaseUnityPlugin
             else
             {
                 ValheimCuisineLogger.LogError($"[GrimpyBox] Failed to add Ectoplasm to inventory!");
+                // The taken inputs go back where they came from, so nothing is lost.
+                inventory.AddItem(taken);
             }
             
             // Save container
@@ -424,7 +429,7 @@ public partial class ValheimCuisinePlugin : BaseUnityPlugin
                 string[] parts = entry.Trim().Split(':');
                 if (parts.Length == 4)
                 {
-                    if (int.TryParse(parts[1], out int min) && int.TryParse(parts[2], out int max) && float.TryParse(parts[3], out float chance))
+                    if (int.TryParse(parts[1], out int min) && int.TryParse(parts[2], out int max) && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float chance))
                     {
                         m_collectionRewards.Add(new FreydisResource { itemName = parts[0].Trim(), minAmount = min, maxAmount = max, dropChance = chance });
                     }
@@ -533,7 +538,7 @@ public partial class ValheimCuisinePlugin : BaseUnityPlugin
                 string[] parts = entry.Trim().Split(':');
                 if (parts.Length == 4)
                 {
-                    if (int.TryParse(parts[1], out int min) && int.TryParse(parts[2], out int max) && float.TryParse(parts[3], out float chance))
+                    if (int.TryParse(parts[1], out int min) && int.TryParse(parts[2], out int max) && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float chance))
                     {
                         m_deepNorthRewards.Add(new FreydisResource { itemName = parts[0].Trim(), minAmount = min, maxAmount = max, dropChance = chance });
                     }

@@ -402,7 +402,7 @@ namespace ValheimCuisine
         {
             // Parts are rebuilt live when the player edits the matching setting.
             ValheimCuisinePlugin.SmokehouseNoOvercookPrefabs.SettingChanged += (s,e) => RefreshNoOvercookList();
-            ValheimCuisinePlugin.SmokehouseMultiFuelPrefabs.SettingChanged += (s,e) => RefreshMultiFuelList();
+            ValheimCuisinePlugin.SmokehouseMultiFuelPrefabs.SettingChanged += (s,e) => { RefreshMultiFuelList(); RefreshFuelMaps(); };
             ValheimCuisinePlugin.SmokehouseAllowedFuels.SettingChanged += (s,e) => RefreshFuelMaps();
             ValheimCuisinePlugin.PassiveCookingPrefabs.SettingChanged += (s,e) => RefreshPassiveCookingList();
             RefreshNoOvercookList();
@@ -642,7 +642,7 @@ namespace ValheimCuisine
                             else
                             {
                                 SetSlotCompat(__instance, slot, slotItemName, slotCookedTime,
-                                    CookingStation.Status.NotDone, slotCheated);
+                                    slotStatus, slotCheated);
                             }
                         }
                         else
@@ -669,7 +669,7 @@ namespace ValheimCuisine
                             else
                             {
                                 SetSlotCompat(__instance, slot, slotItemName, slotCookedTime,
-                                    CookingStation.Status.NotDone, slotCheated);
+                                    slotStatus, slotCheated);
                             }
                         }
                     }

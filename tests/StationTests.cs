@@ -316,6 +316,13 @@ public class StationTests
             Assert.Equal(1, inv.CountItems("$item_ectoplasm"));
             Assert.Equal("Ectoplasm:1", box.m_nview.GetZDO().GetString("items"));
             Assert.EndsWith("\n\n<color=yellow>Ectoplasm:</color> 1\n<color=yellow>Conversion time:</color> 60s", box.GetHoverText());
+
+            // A full box has no room for the Ectoplasm once 20 are taken from a stack of 50: the Copper stays.
+            inv.RemoveItem("$item_ectoplasm", 1);
+            int full = inv.m_width * inv.m_height * 50;
+            Assert.True(inv.AddItem(ZNetScene.instance.GetPrefab("Copper"), full));
+            GameFixture.Run(60f, 1f);
+            Assert.Equal((full, 0), (inv.CountItems("$item_copper"), inv.CountItems("$item_ectoplasm")));
         }
         finally { CWorld.Remove(box); }
     }
