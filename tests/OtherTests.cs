@@ -122,7 +122,7 @@ public class OtherTests
 
     static bool IsExtra(Character c) => c.m_nview.GetZDO().GetBool("VC_RanExtraSerpent");
 
-    // ---------------------------------------------------------------- E1 / E2 Ran's Embrace
+    // ---------------------------------------------------------------- Ran's Embrace
 
     [Fact]
     public void RansEmbrace_BoostsTheSerpentEntryForThatPassOnly_AndGivesItsSpawnsTheStars()
@@ -236,7 +236,7 @@ public class OtherTests
         Assert.False(zdo.GetBool("VC_RanEmbrace", true));
     }
 
-    // ---------------------------------------------------------------- E3 repellents
+    // ---------------------------------------------------------------- Repellents
 
     [Fact]
     public void Repellents_MakeBatsAndWraithsFleeFromTheWearer()
@@ -292,7 +292,7 @@ public class OtherTests
         Assert.Same(wraith, Repellent("VC_WraithRepellent").m_pheromoneTarget);
     }
 
-    // ---------------------------------------------------------------- E4 quern, E5 audio, E6 locations, E7 keys
+    // ---------------------------------------------------------------- Quern, audio, locations, keys
 
     [Fact]
     public void Quern_TopTurnsWhileInUse_AndFinishesItsTurn()

@@ -225,7 +225,7 @@ public class SoilTests : IDisposable
         return EnvMan.instance;
     }
 
-    // ---- D1 pieces -------------------------------------------------------------------------------
+    // ---- Pieces -------------------------------------------------------------------------------
 
     [Fact]
     public void Cultivator_OffersTheSixSoilsAfterCultivate_WithTheirCostAndEnabledSetting()
@@ -250,7 +250,7 @@ public class SoilTests : IDisposable
         Assert.False(soil.m_enabled);
     }
 
-    // ---- D2 markers ------------------------------------------------------------------------------
+    // ---- Markers ------------------------------------------------------------------------------
 
     [Fact]
     public void PlacingASoil_LeavesAMarkerThatRemembersIt_CultivatingOverItRemovesIt()
@@ -282,7 +282,7 @@ public class SoilTests : IDisposable
         Assert.Single(Markers());
     }
 
-    // ---- D3 placement rules ----------------------------------------------------------------------
+    // ---- Placement rules ----------------------------------------------------------------------
 
     [Theory]
     [InlineData(null, false, true, "", "sapling_carrot", null)]
@@ -308,7 +308,7 @@ public class SoilTests : IDisposable
         Assert.Equal(refusal == null, Find<Plant>(At(0, 0)) != null);
     }
 
-    // ---- D4 tagging ------------------------------------------------------------------------------
+    // ---- Tagging ------------------------------------------------------------------------------
 
     [Fact]
     public void APlantedCrop_CarriesTheSoilItStandsIn_AndItsHoverNamesIt()
@@ -323,7 +323,7 @@ public class SoilTests : IDisposable
         Assert.EndsWith("\nPlanted in Peat-Enriched Soil", Grown("VC_Sapling_Toadstool", At(-1, 0)).GetHoverText());
     }
 
-    // ---- D5 growth -------------------------------------------------------------------------------
+    // ---- Growth -------------------------------------------------------------------------------
 
     [Fact]
     public void CropsGrowFasterInSoil_UnderARoof_AndOutsideTheirBiome_WhereTheSoilAllowsIt()
@@ -391,7 +391,7 @@ public class SoilTests : IDisposable
             Assert.Equal((day + night) * crop.flat + day * crop.day + night * crop.night, Find<Plant>(crop.pos).TimeSincePlanted(), 0.1);
     }
 
-    // ---- D6 harvest ------------------------------------------------------------------------------
+    // ---- Harvest ------------------------------------------------------------------------------
 
     [Fact]
     public void PickingFromSoil_GivesExtraYieldSeedsBonusDropsAndPoolItems_ThenReplants()
@@ -438,7 +438,7 @@ public class SoilTests : IDisposable
         Assert.Equal("Freyr's blessing: +2", DamageText.LastText);
     }
 
-    // ---- D7 scythe -------------------------------------------------------------------------------
+    // ---- Scythe -------------------------------------------------------------------------------
 
     [Fact]
     public void ScytheCrops_AreHarvestableOnALayerTheScytheSees_AndRevertedWhenTakenOffTheList()
@@ -458,7 +458,7 @@ public class SoilTests : IDisposable
         Assert.Equal(0, toadstool.gameObject.layer);
     }
 
-    // ---- D8 visuals ------------------------------------------------------------------------------
+    // ---- Visuals ------------------------------------------------------------------------------
 
     static Material Overlay(Vector3 pos) =>
         Markers().Single(m => Utils.LengthXZ(m.transform.position - pos) < 0.01f).transform.Find("VC_SoilOverlay")?.GetComponent<MeshRenderer>().sharedMaterial;
@@ -512,7 +512,7 @@ public class SoilTests : IDisposable
         Assert.Equal(1f, Overlay(At(0, 0)).color.r, 3);
     }
 
-    // ---- D9 config housekeeping ------------------------------------------------------------------
+    // ---- Config housekeeping ------------------------------------------------------------------
 
     [Fact]
     public void OnStart_SettingsStillAtAnOldDefaultAreUpgraded_LegacyPrimordialValuesReplaced_TouchedOnesKept()
