@@ -114,7 +114,7 @@ namespace ValheimCuisine
                 ValheimCuisineLogger.LogInfo($"[CreatureBomb] Spawning {totalCreatures} total creatures at {center}");
 
                 int spawnIndex = 0;
-                foreach (var (prefabName, count, minLevel) in creatureList)
+                foreach (var (prefabName, count, level) in creatureList)
                 {
                     GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
                     if (prefab == null)
@@ -130,13 +130,13 @@ namespace ValheimCuisine
                         Vector3 spawnPos = CalculateSpawnPosition(center, spawnRadius, spawnIndex, totalCreatures);
                         Quaternion rotation = randomRotation ? Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0) : Quaternion.identity;
 
-                        int spawnLevel = minLevel;
-                        // The integer Random.Range excludes its upper bound. With minLevel 3,
-                        // levels 1–3 are equally likely. With minLevel 1, the level always stays
+                        int spawnLevel = level;
+                        // The integer Random.Range excludes its upper bound. With level 3,
+                        // levels 1–3 are equally likely. With level 1, the level always stays
                         // 1.
-                        if (randomizeLevels && minLevel > 1)
+                        if (randomizeLevels && level > 1)
                         {
-                            spawnLevel = UnityEngine.Random.Range(1, minLevel + 1);
+                            spawnLevel = UnityEngine.Random.Range(1, level + 1);
                         }
 
                         GameObject spawned = UnityEngine.Object.Instantiate(prefab, spawnPos, rotation);
@@ -205,19 +205,19 @@ namespace ValheimCuisine
                             continue;
                         }
 
-                        int minLevel = 1;
+                        int level = 1;
                         if (parts.Length >= 3)
                         {
                             // A non-numeric level keeps the default of 1. Numeric levels are
                             // clamped to 1–3, so 5 becomes 3.
-                            if (int.TryParse(parts[2].Trim(), out int parsedMinLevel))
+                            if (int.TryParse(parts[2].Trim(), out int parsedLevel))
                             {
-                                minLevel = Mathf.Clamp(parsedMinLevel, 1, 3);
+                                level = Mathf.Clamp(parsedLevel, 1, 3);
                             }
                         }
 
-                        result.Add((prefabName, count, minLevel));
-                        ValheimCuisineLogger.LogInfo($"[CreatureBomb] Parsed: {prefabName} x {count} (Level {minLevel})");
+                        result.Add((prefabName, count, level));
+                        ValheimCuisineLogger.LogInfo($"[CreatureBomb] Parsed: {prefabName} x {count} (Level {level})");
                     }
                     else
                     {
