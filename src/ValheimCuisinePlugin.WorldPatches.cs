@@ -112,10 +112,10 @@ namespace ValheimCuisine
                 if (maxDmg < minDmg) maxDmg = minDmg;
 
                 float scalePct = isSvalinn ? SvalinnAuraSkillScalingPercent.Value : ShamanAuraSkillScalingPercent.Value;
-                float deathskepLevel = player.GetSkillLevel(Skills.SkillType.ElementalMagic);
+                float elementalMagicLevel = player.GetSkillLevel(Skills.SkillType.ElementalMagic);
                 // Elemental Magic level adds to the multiplier in proportion to the scaling
                 // percent, e.g. level 50 with 40% gives 1 + 0.5 × 0.4 = 1.2.
-                float scale = 1f + (deathskepLevel / 100f) * (scalePct / 100f);
+                float scale = 1f + (elementalMagicLevel / 100f) * (scalePct / 100f);
 
                 float rSqr = radius * radius;
                 Vector3 origin = player.transform.position;
