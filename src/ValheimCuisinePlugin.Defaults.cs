@@ -349,14 +349,14 @@ namespace ValheimCuisine
 
                 // Example: a multiplier of 1.5 turns a 100-point hit into 150. A value of 1 leaves
                 // the damage unchanged.
-                float MULTIPLIER = VidarrBossDamageMultiplier.Value;
+                float multiplier = VidarrBossDamageMultiplier.Value;
                 
                 // Modify scales every damage type in the hit. Because hit is passed by ref, the
                 // original method sees the scaled values.
-                hit.m_damage.Modify(MULTIPLIER);
+                hit.m_damage.Modify(multiplier);
                 // This logs on every boosted hit, so the debug log grows with each blow against a
                 // boss.
-                ValheimCuisineLogger.LogDebug($"Víðarr Draught active: Applying {MULTIPLIER}x damage to boss {__instance.m_name}");
+                ValheimCuisineLogger.LogDebug($"Víðarr Draught active: Applying {multiplier}x damage to boss {__instance.m_name}");
             }
         }
 
