@@ -36,8 +36,8 @@ namespace ValheimCuisine
                     // Heals under 1 HP show no floating text.
                     if (healAmount >= 1f)
                     {
-                        Vector3 killPosition = player.GetCenterPoint();
-                        DamageText.instance.ShowText(DamageText.TextType.Heal, killPosition, healAmount);
+                        Vector3 playerCenter = player.GetCenterPoint();
+                        DamageText.instance.ShowText(DamageText.TextType.Heal, playerCenter, healAmount);
                     }
                 }
             }
