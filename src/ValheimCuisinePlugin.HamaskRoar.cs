@@ -157,34 +157,34 @@ namespace ValheimCuisine
                     }
                 }
 
-                SE_Stats sePrefab = ScriptableObject.CreateInstance<SE_Stats>();
-                sePrefab.name = HAMASK_SE_NAME;
+                SE_Stats hamaskEffect = ScriptableObject.CreateInstance<SE_Stats>();
+                hamaskEffect.name = HAMASK_SE_NAME;
                 string localizedName = Localization.instance.Localize("$vc_fulinghamask_damage");
                 // A result containing "[" or equal to the raw key counts as untranslated and falls
                 // back to "Hamask".
-                sePrefab.m_name = (localizedName.Contains("[") || localizedName == "$vc_fulinghamask_damage") ? "Hamask" : localizedName;
+                hamaskEffect.m_name = (localizedName.Contains("[") || localizedName == "$vc_fulinghamask_damage") ? "Hamask" : localizedName;
                 string localizedTooltip = Localization.instance.Localize("$vc_fulinghamask_damage_tooltip");
-                sePrefab.m_tooltip = (localizedTooltip.Contains("[") || localizedTooltip == "$vc_fulinghamask_damage_tooltip") ? "Hamask" : localizedTooltip;
+                hamaskEffect.m_tooltip = (localizedTooltip.Contains("[") || localizedTooltip == "$vc_fulinghamask_damage_tooltip") ? "Hamask" : localizedTooltip;
                 
-                ConfigureHamaskStats(sePrefab);
+                ConfigureHamaskStats(hamaskEffect);
 
                 // The icon is borrowed from an active Eikthyr power, else from Rested. Otherwise
                 // the effect has no icon.
                 StatusEffect eikthyrEffect = player.GetSEMan().GetStatusEffect(StringExtensionMethods.GetStableHashCode("GP_Eikthyr"));
                 if (eikthyrEffect != null && eikthyrEffect.m_icon != null)
                 {
-                    sePrefab.m_icon = eikthyrEffect.m_icon;
+                    hamaskEffect.m_icon = eikthyrEffect.m_icon;
                 }
                 else
                 {
                     StatusEffect restedEffect = player.GetSEMan().GetStatusEffect(StringExtensionMethods.GetStableHashCode("Rested"));
                     if (restedEffect != null && restedEffect.m_icon != null)
                     {
-                        sePrefab.m_icon = restedEffect.m_icon;
+                        hamaskEffect.m_icon = restedEffect.m_icon;
                     }
                 }
 
-                player.GetSEMan().AddStatusEffect(sePrefab);
+                player.GetSEMan().AddStatusEffect(hamaskEffect);
             }
 
             private static void StaggerNearbyEnemies(Player player)
