@@ -390,4 +390,4 @@ namespace ValheimCuisine
             }
         }
     }
-};
+}

@@ -390,7 +390,7 @@ namespace ValheimCuisine
         
         // Cooldown duration after interacting with a pickable
         public static ConfigEntry<float> CooldownDuration;
-        public static ConfigEntry<int> MilkAmount; // Config entry for milk amount from Sheep
+        public static ConfigEntry<int> MilkAmount; // Config entry for milk amount from a Lox
         public static ConfigEntry<bool> RequireBreeding;
         public static ConfigEntry<BepInEx.Configuration.KeyboardShortcut> MilkingKey;
 
