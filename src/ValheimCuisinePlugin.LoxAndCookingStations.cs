@@ -252,10 +252,10 @@ namespace ValheimCuisine
             }
 
             // Play loot spawn effect
-            GameObject genericSound = ZNetScene.instance.GetPrefab("vfx_lootspawn");
-            if (genericSound != null)
+            GameObject lootSpawnEffect = ZNetScene.instance.GetPrefab("vfx_lootspawn");
+            if (lootSpawnEffect != null)
             {
-                UnityEngine.Object.Instantiate(genericSound, position + Vector3.up * 1.0f, Quaternion.identity);
+                UnityEngine.Object.Instantiate(lootSpawnEffect, position + Vector3.up * 1.0f, Quaternion.identity);
             }
         }
     }
