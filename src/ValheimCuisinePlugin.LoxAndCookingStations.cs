@@ -536,13 +536,13 @@ namespace ValheimCuisine
             if (!_setSlotResolved)
             {
                 _setSlotResolved = true;
-                foreach (var m in typeof(CookingStation).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+                foreach (var method in typeof(CookingStation).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
                 {
-                    if (m.Name != "SetSlot") continue;
-                    var ps = m.GetParameters();
-                    if (ps.Length < 4 || ps.Length > 6) continue;
-                    if (ps[0].ParameterType != typeof(int) || ps[1].ParameterType != typeof(string)) continue;
-                    if (_setSlotMethod == null || ps.Length > _setSlotParamCount) { _setSlotMethod = m; _setSlotParamCount = ps.Length; }
+                    if (method.Name != "SetSlot") continue;
+                    var parameters = method.GetParameters();
+                    if (parameters.Length < 4 || parameters.Length > 6) continue;
+                    if (parameters[0].ParameterType != typeof(int) || parameters[1].ParameterType != typeof(string)) continue;
+                    if (_setSlotMethod == null || parameters.Length > _setSlotParamCount) { _setSlotMethod = method; _setSlotParamCount = parameters.Length; }
                 }
                 if (_setSlotMethod == null)
                     ValheimCuisinePlugin.ValheimCuisineLogger.LogError("[CookingStation] SetSlot not found - mod stations will not cook");
@@ -550,16 +550,16 @@ namespace ValheimCuisine
                     ValheimCuisinePlugin.ValheimCuisineLogger.LogInfo($"[CookingStation] SetSlot resolved with {_setSlotParamCount} parameters");
             }
             if (_setSlotMethod == null) return;
-            object[] a;
+            object[] args;
             switch (_setSlotParamCount)
             {
                 // The six-parameter form gets a trailing 0L; the other values are passed in the
                 // same order for every form.
-                case 6:  a = new object[] { slot, itemName, cookedTime, status, cheated, 0L }; break;
-                case 5:  a = new object[] { slot, itemName, cookedTime, status, cheated }; break;
-                default: a = new object[] { slot, itemName, cookedTime, status }; break;
+                case 6:  args = new object[] { slot, itemName, cookedTime, status, cheated, 0L }; break;
+                case 5:  args = new object[] { slot, itemName, cookedTime, status, cheated }; break;
+                default: args = new object[] { slot, itemName, cookedTime, status }; break;
             }
-            _setSlotMethod.Invoke(station, a);
+            _setSlotMethod.Invoke(station, args);
         }
 
         // Main cooking patch: logic for no-overcook and multi-fuel stations,
