@@ -819,7 +819,7 @@ namespace ValheimCuisine
             var allowedFuels = GetAllowedFuels(__instance);
             if (allowedFuels == null || allowedFuels.Count == 0) return;
             
-            var floatFuel = __instance.GetFuel();
+            var fuel = __instance.GetFuel();
             var fuelNames = new System.Collections.Generic.List<string>();
             
             foreach (string fuelPrefab in allowedFuels)
@@ -838,7 +838,7 @@ namespace ValheimCuisine
             string fuelList = string.Join(", ", fuelNames);
             // Replaces the whole vanilla hover text. The fuel is rounded up, so 3.2 shows as 4.
             // Allowed fuels whose prefab or ItemDrop cannot be found are left out of the list.
-            __result = Localization.instance.Localize($"{__instance.m_name} ($piece_fire_fuel {Mathf.Ceil(floatFuel)}/{__instance.m_maxFuel})\n" 
+            __result = Localization.instance.Localize($"{__instance.m_name} ($piece_fire_fuel {Mathf.Ceil(fuel)}/{__instance.m_maxFuel})\n" 
                 + "[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + fuelList);
         }
         
