@@ -571,7 +571,7 @@ namespace ValheimCuisine
         }
         #endregion
 
-        #region FuringStaffEitrReduction
+        #region StaffEitrReduction
         // Freyja's Draught and Fuling Gutfire Brew Eitr Reduction Patch - reduces eitr cost when casting with either staff
         [HarmonyPatch(typeof(Attack), "GetAttackEitr", new Type[] { })]
         public static class StaffEitrReduction_Patch
