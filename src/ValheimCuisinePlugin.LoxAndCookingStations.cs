@@ -975,14 +975,14 @@ namespace ValheimCuisine
             }
             ValheimCuisinePlugin.ValheimCuisineLogger.LogInfo($"[CreatureBomb] Detected {bombType} bomb, spawning creatures...");
             // Handle ground hit requirements
-            if (__instance.m_groundHitOnly != false && (go == null || go.GetComponent<Heightmap>() == null))
+            if (__instance.m_groundHitOnly && (go == null || go.GetComponent<Heightmap>() == null))
             {
                 ValheimCuisinePlugin.ValheimCuisineLogger.LogWarning("[CreatureBomb] Ground hit only restriction failed");
                 return true; // Skip creature spawn, but let vanilla handle the hit
             }
 
             // Handle static hit requirements
-            if (__instance.m_staticHitOnly != false &&
+            if (__instance.m_staticHitOnly &&
                 ((collider != null && collider.attachedRigidbody != null) ||
                  (go != null && go.GetComponent<IDestructible>() != null)))
             {
