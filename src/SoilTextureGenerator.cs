@@ -126,13 +126,13 @@ namespace ValheimCuisine
             // margin. Coverage is full inside radius × (1 − softness) and falls to 0 at radius +
             // 0.75. Example: radius 4 with softness 0.55 fades from 1.8 to 4.75 pixels.
             int extent = (int)Math.Ceiling(radius) + 1;
-            int minX = (int)Math.Floor(cx), minY = (int)Math.Floor(cy);
+            int baseX = (int)Math.Floor(cx), baseY = (int)Math.Floor(cy);
             float soft0 = radius * (1f - softness);
             for (int dy = -extent; dy <= extent; dy++)
             {
                 for (int dx = -extent; dx <= extent; dx++)
                 {
-                    int px = minX + dx, py = minY + dy;
+                    int px = baseX + dx, py = baseY + dy;
                     // Distances are measured to pixel centres.
                     float ddx = px + 0.5f - cx, ddy = py + 0.5f - cy;
                     float dist = (float)Math.Sqrt(ddx * ddx + ddy * ddy);
@@ -226,7 +226,7 @@ namespace ValheimCuisine
         }
 
         // Three-stop colour ramps (dark, mid, light) per soil index.
-        private static SoilTextureGenerator.Rgb[] GroundStops(int soilIndex)
+        private static Rgb[] GroundStops(int soilIndex)
         {
             // Index 4 and any unlisted value fall to the default ramp, as they do in PaintSoil.
             switch (soilIndex)
@@ -241,7 +241,7 @@ namespace ValheimCuisine
         }
 
         // Brighter copies of the ground ramps, used for icons.
-        private static SoilTextureGenerator.Rgb[] IconStops(int soilIndex)
+        private static Rgb[] IconStops(int soilIndex)
         {
             Rgb[] ground = GroundStops(soilIndex);
             Rgb[] stops = new Rgb[ground.Length];
@@ -265,7 +265,7 @@ namespace ValheimCuisine
 
         // Grayscales the tile, remaps it into [0,1] with a percentile stretch,
         // and maps the result through the soil's gradient.
-        private static SoilTextureGenerator.Canvas RecolorTile(float[] tile, int size, int soilIndex)
+        private static Canvas RecolorTile(float[] tile, int size, int soilIndex)
         {
             // tile holds size × size interleaved RGB floats, expected in 0..1. The result has the
             // tile's size.
@@ -691,7 +691,7 @@ namespace ValheimCuisine
 
         private static byte[] ComposeIcon(Canvas ground, int size)
         {
-            int g = ground.Size;
+            int groundSize = ground.Size;
             byte[] pixels = new byte[size * size * 4];
             // At 128 pixels the centre is 64 and the radius 55.04. The disc is squashed to 86% of
             // that vertically and shifted by 2% of size towards lower y.
@@ -725,11 +725,11 @@ namespace ValheimCuisine
                     float edge = 1f - SmoothStep(0.95f, 1f + 1f / radius, dist);
                     // Globe: the disc samples the painted field at a gentle zoom,
                     // so the relief shading reads as a ball rather than a sticker.
-                    float zoom = 0.5f + nx * 0.3f;
-                    float zoomY = 0.5f + ny * 0.3f;
-                    // The disc samples the middle 60% of the ground. At g 256, nx −1 and 1 sample
-                    // columns 51 and 204. Index wraps any coordinate that falls outside.
-                    int sx = (int)(zoom * g), sy = (int)(zoomY * g);
+                    float u = 0.5f + nx * 0.3f;
+                    float v = 0.5f + ny * 0.3f;
+                    // The disc samples the middle 60% of the ground. At groundSize 256, nx −1 and 1
+                    // sample columns 51 and 204. Index wraps any coordinate that falls outside.
+                    int sx = (int)(u * groundSize), sy = (int)(v * groundSize);
                     int gi = ground.Index(sx, sy);
                     float gr = ground.Pixels[gi], gg = ground.Pixels[gi + 1], gb = ground.Pixels[gi + 2];
                     // dist2 can reach 1.2544 here, so it is capped at 1 and nz is 0 at and beyond
@@ -746,11 +746,11 @@ namespace ValheimCuisine
                     // Darkens by up to 55% towards the rim.
                     float dim = 1f - 0.55f * rim;
                     gr *= dim; gg *= dim; gb *= dim;
-                    float g1 = halo * (1f - edge);
-                    float alpha = edge + g1;
+                    float haloShare = halo * (1f - edge);
+                    float alpha = edge + haloShare;
                     // The colour is the sphere's share of the combined alpha, and the halo
                     // contributes black. Output is straight alpha, not premultiplied. Example:
-                    // edge 0.5 and halo 0.38 give g1 0.19, alpha 0.69 and coverage about 0.72.
+                    // edge 0.5 and halo 0.38 give haloShare 0.19, alpha 0.69 and coverage about 0.72.
                     float coverage = alpha > 0f ? edge / alpha : 0f;
                     pixels[o] = ToByte(gr * coverage);
                     pixels[o + 1] = ToByte(gg * coverage);
