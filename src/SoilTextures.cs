@@ -868,7 +868,7 @@ namespace ValheimCuisine
                 message = "'" + array.name + "' only has " + array.depth + " tiles (0-" + (array.depth - 1) + ")";
                 return Result.Failed;
             }
-            string certificate = array.name + "[" + tileIndex + "] "
+            string description = array.name + "[" + tileIndex + "] "
                 + array.width + "x" + array.height + " " + array.graphicsFormat;
 
             // The 256 output matches the size passed to GenerateGroundFromTile.
@@ -916,7 +916,7 @@ namespace ValheimCuisine
                     rgb[i * 3 + 1] = colors[i].g / 255f;
                     rgb[i * 3 + 2] = colors[i].b / 255f;
                 }
-                message = certificate;
+                message = description;
                 return Result.Ok;
             }
             catch (Exception e)
@@ -927,14 +927,14 @@ namespace ValheimCuisine
                     if (array.isReadable)
                     {
                         rgb = ReadDirectly(array, tileIndex, size);
-                        message = certificate + " (read directly)";
+                        message = description + " (read directly)";
                         return Result.Ok;
                     }
                 }
                 catch
                 {
                 }
-                message = certificate + ": " + e.GetType().Name + ": " + e.Message;
+                message = description + ": " + e.GetType().Name + ": " + e.Message;
                 return Result.Failed;
             }
             finally
