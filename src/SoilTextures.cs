@@ -56,8 +56,9 @@ namespace ValheimCuisine
                     // Generated grounds must stay 256x256, because the terrain tile and the
                     // settings handlers later refill them with 256-pixel buffers and Fill rejects
                     // any other size.
-                    texture = NewTexture(256, 256, mipmaps: true, name: "VC_" + soil.Key + "_Ground");
-                    Fill(texture, SoilTextureGenerator.GenerateGround(soil.Index, 256));
+                    texture = NewTexture(SoilTextureGenerator.GroundSize, SoilTextureGenerator.GroundSize,
+                        mipmaps: true, name: "VC_" + soil.Key + "_Ground");
+                    Fill(texture, SoilTextureGenerator.GenerateGround(soil.Index, SoilTextureGenerator.GroundSize));
                 }
             }
             // Ground textures tile across the overlay. This replaces the Clamp set by NewTexture
@@ -105,13 +106,13 @@ namespace ValheimCuisine
             Texture2D icon = TryLoadPng(soil.Key + "_icon.png", mipmaps: false);
             // CustomIcon makes every later refill skip this soil's icon.
             soil.CustomIcon = icon != null;
-            Texture2D iconTexture = icon ?? NewTexture(128, 128, mipmaps: false,
-                name: "VC_" + soil.Key + "_Icon");
+            Texture2D iconTexture = icon ?? NewTexture(SoilTextureGenerator.IconSize, SoilTextureGenerator.IconSize,
+                mipmaps: false, name: "VC_" + soil.Key + "_Icon");
             if (icon == null)
             {
                 // The drawn icon stays 128x128 to match the later refills from the Cultivator icon
                 // and the terrain tile, which are both built at 128.
-                Fill(iconTexture, SoilTextureGenerator.GenerateIcon(soil.Index, 128));
+                Fill(iconTexture, SoilTextureGenerator.GenerateIcon(soil.Index, SoilTextureGenerator.IconSize));
             }
             // The sprite covers the whole texture, with a centered pivot and 100 pixels per unit.
             Sprite sprite = Sprite.Create(iconTexture,
@@ -157,7 +158,7 @@ namespace ValheimCuisine
             byte[] rgba;
             string message;
             // The icon is extracted at 128 to match the size of the soil icon textures.
-            if (!SpriteSource.TryExtract(vanilla, 128, out rgba, out message)
+            if (!SpriteSource.TryExtract(vanilla, SoilTextureGenerator.IconSize, out rgba, out message)
                 || rgba == null)
             {
                 // The sprite is not readable yet - keep retrying for a while, then stop.
@@ -179,7 +180,7 @@ namespace ValheimCuisine
                     continue;
                 }
                 Fill(soil.IconTexture,
-                    SoilTextureGenerator.RecolorIcon(rgba, 128, soil.Index));
+                    SoilTextureGenerator.RecolorIcon(rgba, SoilTextureGenerator.IconSize, soil.Index));
             }
             // This is marked applied even when every soil has a custom icon, which ends the
             // retries.
@@ -254,13 +255,15 @@ namespace ValheimCuisine
             {
                 if (!soil.CustomGround && soil.GroundTexture != null)
                 {
-                    Fill(soil.GroundTexture, SoilTextureGenerator.GenerateGroundFromTile(rgb, 256, soil.Index));
+                    Fill(soil.GroundTexture, SoilTextureGenerator.GenerateGroundFromTile(rgb,
+                        SoilTextureGenerator.GroundSize, soil.Index));
                 }
                 // The vanilla Cultivator icon, when present, wins over the tile for the icons.
                 if (!soil.CustomIcon && !_iconApplied && soil.IconTexture != null)
                 {
                     Fill(soil.IconTexture,
-                        SoilTextureGenerator.GenerateIconFromTile(rgb, 256, soil.Index, 128));
+                        SoilTextureGenerator.GenerateIconFromTile(rgb, SoilTextureGenerator.GroundSize, soil.Index,
+                            SoilTextureGenerator.IconSize));
                 }
             }
             _tileApplied = true;
@@ -284,13 +287,14 @@ namespace ValheimCuisine
                 {
                     if (!soil.CustomGround && soil.GroundTexture != null)
                     {
-                        Fill(soil.GroundTexture, SoilTextureGenerator.GenerateGround(soil.Index, 256));
+                        Fill(soil.GroundTexture,
+                            SoilTextureGenerator.GenerateGround(soil.Index, SoilTextureGenerator.GroundSize));
                     }
                     // The _iconApplied check keeps the Cultivator icon when it has been applied.
                     // After OnIconSettingsChanged it is false, so the drawn icons come back.
                     if (!soil.CustomIcon && !_iconApplied && soil.IconTexture != null)
                     {
-                        Fill(soil.IconTexture, SoilTextureGenerator.GenerateIcon(soil.Index, 128));
+                        Fill(soil.IconTexture, SoilTextureGenerator.GenerateIcon(soil.Index, SoilTextureGenerator.IconSize));
                     }
                 }
             }
@@ -872,7 +876,7 @@ namespace ValheimCuisine
                 + array.width + "x" + array.height + " " + array.graphicsFormat;
 
             // The 256 output matches the size passed to GenerateGroundFromTile.
-            const int size = 256;
+            const int size = SoilTextureGenerator.GroundSize;
             RenderTexture previousActive = RenderTexture.active;
             List<RenderTexture> temporaries = new List<RenderTexture>();
             Texture2D readable = null;
