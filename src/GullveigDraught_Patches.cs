@@ -9,8 +9,7 @@ namespace ValheimCuisine;
 /// Postfix, so the RPC is registered only after Game.Start itself has finished.
 /// </summary>
 [HarmonyPatch(typeof(Game), nameof(Game.Start))]
-internal static class
-GullveigDraught_Game_Start_Patch
+internal static class GullveigDraught_Game_Start_Patch
 {
     [HarmonyPostfix]
     private static void Postfix()
@@ -20,8 +19,7 @@ GullveigDraught_Game_Start_Patch
 }
 
 [HarmonyPatch(typeof(SEMan), nameof(SEMan.Update))]
-internal static class
-GullveigDraught_SEMan_Update_Patch
+internal static class GullveigDraught_SEMan_Update_Patch
 {
     /// <summary>
     /// Runs after every SEMan.Update, with the same zdo and dt the game passed in.
@@ -34,8 +32,7 @@ GullveigDraught_SEMan_Update_Patch
 }
 
 [HarmonyPatch(typeof(StatusEffect), nameof(StatusEffect.Stop))]
-internal static class
-GullveigDraught_StatusEffect_Stop_Patch
+internal static class GullveigDraught_StatusEffect_Stop_Patch
 {
     [HarmonyPostfix]
     private static void Postfix(StatusEffect __instance)
@@ -45,8 +42,7 @@ GullveigDraught_StatusEffect_Stop_Patch
 }
 
 [HarmonyPatch(typeof(Player), nameof(Player.OnDeath))]
-internal static class
-GullveigDraught_Player_OnDeath_Patch
+internal static class GullveigDraught_Player_OnDeath_Patch
 {
     /// <summary>
     /// Prefix, so this sees the player before the game's own death handling runs.
@@ -59,8 +55,7 @@ GullveigDraught_Player_OnDeath_Patch
 }
 
 [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
-internal static class
-GullveigDraught_Character_OnDeath_Patch
+internal static class GullveigDraught_Character_OnDeath_Patch
 {
     [HarmonyPrefix]
     private static void Prefix(Character __instance)
@@ -70,8 +65,7 @@ GullveigDraught_Character_OnDeath_Patch
 }
 
 [HarmonyPatch(typeof(Player), nameof(Player.SetCrouch))]
-internal static class
-GullveigDraught_Player_SetCrouch_Patch
+internal static class GullveigDraught_Player_SetCrouch_Patch
 {
     /// <summary>
     /// crouch is passed by ref, so a value set here is the one SetCrouch goes on to use.
@@ -84,8 +78,7 @@ GullveigDraught_Player_SetCrouch_Patch
 }
 
 [HarmonyPatch(typeof(Player), nameof(Player.GetStealthFactor))]
-internal static class
-GullveigDraught_Player_GetStealthFactor_Patch
+internal static class GullveigDraught_Player_GetStealthFactor_Patch
 {
     /// <summary>
     /// __result holds the factor the game computed; whatever is written here is what callers

@@ -7,8 +7,7 @@ namespace ValheimCuisine;
 /// After ZNetScene.Awake, registers the network objects inside tracked location prefabs
 /// that are not yet known to the scene's prefab table.
 [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
-internal static class
-LocationNetViewFix
+internal static class LocationNetViewFix
 {
     private static readonly List<GameObject> LocationPrefabs = new();
 

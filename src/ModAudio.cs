@@ -5,8 +5,7 @@ using UnityEngine.Audio;
 namespace ValheimCuisine;
 
 /// Routes the bundle's AudioSources into Valheim's SFX mixer group.
-internal static class
-ModAudio
+internal static class ModAudio
 {
     private static AssetBundle _bundle;
     private static AudioMixer _appliedMixer;
@@ -57,8 +56,7 @@ ModAudio
     }
 
     [HarmonyPatch(typeof(AudioMan), "Awake")]
-    private static class
-    AudioManAwakePatch
+    private static class AudioManAwakePatch
     {
         // After the game's own Awake has built m_masterMixer.
         private static void

@@ -6,8 +6,7 @@ namespace ValheimCuisine;
 
 /// Points the pheromone fields of the repellent status effects at the creature prefabs
 /// they drive away.
-internal static class
-PheromoneEffects
+internal static class PheromoneEffects
 {
     private sealed class Definition
     {
@@ -96,8 +95,7 @@ PheromoneEffects
 }
 
 [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
-internal static class
-PheromoneEffects_ObjectDB_Awake_Patch
+internal static class PheromoneEffects_ObjectDB_Awake_Patch
 {
     /// <summary>
     /// Last priority, so this runs after other postfixes that may add effects or creatures.
@@ -107,16 +105,14 @@ PheromoneEffects_ObjectDB_Awake_Patch
 }
 
 [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB))]
-internal static class
-PheromoneEffects_ObjectDB_CopyOtherDB_Patch
+internal static class PheromoneEffects_ObjectDB_CopyOtherDB_Patch
 {
     [HarmonyPostfix, HarmonyPriority(Priority.Last)]
     private static void Postfix() => PheromoneEffects.Apply();
 }
 
 [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
-internal static class
-PheromoneEffects_ZNetScene_Awake_Patch
+internal static class PheromoneEffects_ZNetScene_Awake_Patch
 {
     /// <summary>
     /// A finalizer still runs when Awake or another patch threw.

@@ -8,8 +8,7 @@ namespace ValheimCuisine;
 /// Runs after every SEMan.Update, so the local player's potion state reaches its network object.
 /// </summary>
 [HarmonyPatch(typeof(SEMan), nameof(SEMan.Update))]
-internal static class
-RanEmbraceSerpents_SEMan_Update_Patch
+internal static class RanEmbraceSerpents_SEMan_Update_Patch
 {
     [HarmonyPostfix]
     private static void Postfix(SEMan __instance, ZDO zdo, float dt)
@@ -23,8 +22,7 @@ RanEmbraceSerpents_SEMan_Update_Patch
 /// finalizer restores it even when the pass threw.
 /// </summary>
 [HarmonyPatch(typeof(SpawnSystem), nameof(SpawnSystem.UpdateSpawnList))]
-internal static class
-RanEmbraceSerpents_SpawnSystem_UpdateSpawnList_Patch
+internal static class RanEmbraceSerpents_SpawnSystem_UpdateSpawnList_Patch
 {
     [HarmonyPrefix]
     private static void Prefix(List<SpawnSystem.SpawnData> spawners, out List<RanEmbraceSerpents.SavedSpawnData> __state)
@@ -43,8 +41,7 @@ RanEmbraceSerpents_SpawnSystem_UpdateSpawnList_Patch
 /// Prefix, so the pinned level is in the entry before the creature is created.
 /// </summary>
 [HarmonyPatch(typeof(SpawnSystem), nameof(SpawnSystem.Spawn))]
-internal static class
-RanEmbraceSerpents_SpawnSystem_Spawn_Patch
+internal static class RanEmbraceSerpents_SpawnSystem_Spawn_Patch
 {
     [HarmonyPrefix]
     private static void Prefix(SpawnSystem.SpawnData critter)
@@ -57,8 +54,7 @@ RanEmbraceSerpents_SpawnSystem_Spawn_Patch
 /// After the vanilla spawning of the spawner, the extra attempts for its drinkers.
 /// </summary>
 [HarmonyPatch(typeof(SpawnSystem), nameof(SpawnSystem.UpdateSpawning))]
-internal static class
-RanEmbraceSerpents_SpawnSystem_UpdateSpawning_Patch
+internal static class RanEmbraceSerpents_SpawnSystem_UpdateSpawning_Patch
 {
     [HarmonyPostfix]
     private static void Postfix(SpawnSystem __instance)
@@ -71,8 +67,7 @@ RanEmbraceSerpents_SpawnSystem_UpdateSpawning_Patch
 /// __result is the spawner's count of existing instances; the extras are taken out of it.
 /// </summary>
 [HarmonyPatch(typeof(SpawnSystem), nameof(SpawnSystem.GetNrOfInstances))]
-internal static class
-RanEmbraceSerpents_SpawnSystem_GetNrOfInstances_Patch
+internal static class RanEmbraceSerpents_SpawnSystem_GetNrOfInstances_Patch
 {
     [HarmonyPostfix]
     private static void Postfix(GameObject prefab, List<ZDO> zdos, bool eventCreaturesOnly, ref int __result)
