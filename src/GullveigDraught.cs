@@ -479,11 +479,11 @@ namespace ValheimCuisine
         // Sums the value of the listed wealth items in the player's inventory, capped.
         internal static float CountWealth(Player player)
         {
-            HashSet<string> list = Tokens(_wealthItems, WealthCache);
+            HashSet<string> wealthList = Tokens(_wealthItems, WealthCache);
             float value = 0f;
             foreach (ItemDrop.ItemData item in CarriedItems(player))
             {
-                if (item?.m_shared == null || !list.Contains(TokenOf(item.m_shared.m_name))) continue;
+                if (item?.m_shared == null || !wealthList.Contains(TokenOf(item.m_shared.m_name))) continue;
                 // Value x stack: an item worth 20 in a stack of 3 adds 60.
                 value += item.m_shared.m_value * item.m_stack;
             }
@@ -552,9 +552,9 @@ namespace ValheimCuisine
             // Only yes, true or 1 turn fading on; anything else turns it off.
             group.Fades = fade == "yes" || fade == "true" || fade == "1";
 
-            foreach (string raw2 in parts[6].Split(','))
+            foreach (string entry in parts[6].Split(','))
             {
-                string creature = raw2.Trim();
+                string creature = entry.Trim();
                 if (creature.Length == 0) continue;
                 int colon = creature.IndexOf(':');
                 string prefab = colon > 0 ? creature.Substring(0, colon).Trim() : creature;
@@ -913,23 +913,23 @@ namespace ValheimCuisine
             float randMax = Math.Max(randMin, V(_randMax, 1.5f));
             // Payout example: base health 200 x 0.25 = 50; level 3 with a bonus of 0.5 gives x2 =
             // 100; the random factor of 0.5-1.5 gives 50-150; a lured creature at 0.5 gives 25-75.
-            float base2 = baseHealth * V(_coinsPerHp, 0.25f) * (1f + V(_levelBonus, 0.5f) * (level - 1)) * UnityEngine.Random.Range(randMin, randMax);
+            float basePayout = baseHealth * V(_coinsPerHp, 0.25f) * (1f + V(_levelBonus, 0.5f) * (level - 1)) * UnityEngine.Random.Range(randMin, randMax);
             float luredFactor = lured ? V(_luredFactor, 0.5f) : 1f;
             // Floored to whole coin-equivalents and never more than what is left of this biome's
             // budget.
-            int value = (int)Math.Floor(Math.Min(base2 * luredFactor * repeatFactor, remaining));
-            if (value < 1) { Log($"{prefab} died in {biome}: payout rounds to nothing (base {base2:0.#}, lured x{luredFactor:0.##}, repeat x{repeatFactor:0.##})."); return; }
+            int value = (int)Math.Floor(Math.Min(basePayout * luredFactor * repeatFactor, remaining));
+            if (value < 1) { Log($"{prefab} died in {biome}: payout rounds to nothing (base {basePayout:0.#}, lured x{luredFactor:0.##}, repeat x{repeatFactor:0.##})."); return; }
 
             ItemInfo coins = FindItem("coins");
             if (coins == null) { Log("no payout: the coins item was not found."); return; }
 
             List<ItemInfo> pool = ValuablePool();
-            int coinsLeft = 0;
+            int coinsPaid = 0;
             List<ItemInfo> valuables = new List<ItemInfo>();
-            Roll(value, pool, ref coinsLeft, valuables);
+            Roll(value, pool, ref coinsPaid, valuables);
 
             // Drop per stack limit, at the spot of the death.
-            int coinCount = coinsLeft;
+            int coinCount = coinsPaid;
             while (coinCount > 0)
             {
                 // Split into stacks no larger than the item's max stack. For example, with a max
@@ -945,7 +945,7 @@ namespace ValheimCuisine
             // relog during the effect does not reset it.
             session.Spent[biome] = spent + value;
             SaveSpent(player, session);
-            Log($"{prefab} (level {level}{(lured ? ", lured" : "")}, repeat x{repeatFactor:0.##}) died in {biome}: paid {value} = {coinsLeft} coins" + (valuables.Count > 0 ? " + " + string.Join(", ", valuables.Select(v => v.Token)) : "") + $". Biome budget used {spent + value:0}/{budget:0}.");
+            Log($"{prefab} (level {level}{(lured ? ", lured" : "")}, repeat x{repeatFactor:0.##}) died in {biome}: paid {value} = {coinsPaid} coins" + (valuables.Count > 0 ? " + " + string.Join(", ", valuables.Select(v => v.Token)) : "") + $". Biome budget used {spent + value:0}/{budget:0}.");
         }
 
         // Splits the value between coins and valuables without overshooting: every valuable fits what is left, and the coins take the exact rest.
@@ -1055,10 +1055,10 @@ namespace ValheimCuisine
                     ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     ItemDrop.ItemData.SharedData shared = drop?.m_itemData?.m_shared;
                     if (shared == null) continue;
-                    string tokenOf = TokenOf(shared.m_name);
+                    string itemToken = TokenOf(shared.m_name);
                     // If two items share a token, the first one in the ObjectDB wins.
-                    if (!_items.ContainsKey(tokenOf))
-                        _items[tokenOf] = new ItemInfo { Prefab = prefab, Token = tokenOf, Value = shared.m_value, MaxStack = shared.m_maxStackSize };
+                    if (!_items.ContainsKey(itemToken))
+                        _items[itemToken] = new ItemInfo { Prefab = prefab, Token = itemToken, Value = shared.m_value, MaxStack = shared.m_maxStackSize };
                 }
             }
             return _items.TryGetValue(token, out ItemInfo item) ? item : null;
@@ -1143,9 +1143,9 @@ namespace ValheimCuisine
 
             if (took.Count == 0) { Log($"tithe ({why}): nothing was taken from {coinsOwned} coin(s) and the other valuables."); return; }
             // Keys are the items' shared names, which are localized for the message.
-            string taken2 = string.Join(", ", took.Select(pair => pair.Value.ToString() + " " + Localization.instance.Localize(pair.Key)));
-            player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$vc_gullveig_tithe", taken2));
-            Log($"tithe ({why}): took {taken2}.");
+            string takenText = string.Join(", ", took.Select(pair => pair.Value.ToString() + " " + Localization.instance.Localize(pair.Key)));
+            player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$vc_gullveig_tithe", takenText));
+            Log($"tithe ({why}): took {takenText}.");
         }
 
         // --- Patches ---
