@@ -621,9 +621,9 @@ namespace ValheimCuisine
             }
 
             // Level is stars + 1. Example: 2 stars give level 3, and 0 stars give level 1.
-            int stars = RollStars(kind) + 1;
-            critter.m_minLevel = stars;
-            critter.m_maxLevel = stars;
+            int level = RollStars(kind) + 1;
+            critter.m_minLevel = level;
+            critter.m_maxLevel = level;
         }
 
         /// <summary>One random star count for the next creature: 'Fixed Stars' if set, otherwise
@@ -879,10 +879,9 @@ namespace ValheimCuisine
                 return;
             }
 
-            SpawnSystem.SpawnData spawn = entry;
             // The boost is applied to a copy, so the vanilla entry keeps its own values. The extra
             // path never needs a snapshot or Restore.
-            spawn = spawn.Clone(); // Not the entry itself
+            SpawnSystem.SpawnData spawn = entry.Clone(); // Not the entry itself
             BoostEntry(spawn, kind, false);
 
             try
@@ -926,11 +925,11 @@ namespace ValheimCuisine
                 {
                     // Radii of 40 and 80 m are used only for the log and the sampling when the
                     // entry gives none.
-                    float quickMin = spawn.m_spawnRadiusMin > 0f ? spawn.m_spawnRadiusMin : 40f;
-                    float quickMax = spawn.m_spawnRadiusMax > 0f ? spawn.m_spawnRadiusMax : 80f;
-                    LogAttempt(drinker, kind, biome, "no valid spawn point " + quickMin.ToString("0") + "-" + quickMax.ToString("0") +
+                    float minRadius = spawn.m_spawnRadiusMin > 0f ? spawn.m_spawnRadiusMin : 40f;
+                    float maxRadius = spawn.m_spawnRadiusMax > 0f ? spawn.m_spawnRadiusMax : 80f;
+                    LogAttempt(drinker, kind, biome, "no valid spawn point " + minRadius.ToString("0") + "-" + maxRadius.ToString("0") +
                         " m from the player after " + "60" + " tries (it needs " + spawn.m_biome.ToString() + " water there). Why the points were rejected: " +
-                        ExplainRejections(spawn, drinker, quickMin, quickMax));
+                        ExplainRejections(spawn, drinker, minRadius, maxRadius));
                     return;
                 }
 
@@ -1123,7 +1122,7 @@ namespace ValheimCuisine
             }
 
             // An entry whose area has no bit in common with the point's area rejects it.
-            if ((spawn.m_biomeArea & biomeArea) == (Heightmap.BiomeArea)0)
+            if ((spawn.m_biomeArea & biomeArea) == 0)
             {
                 return "biome area " + biomeArea + " (needs " + spawn.m_biomeArea.ToString() + ")";
             }
