@@ -230,7 +230,7 @@ namespace ValheimCuisine
                     new ConfigDescription("If true, crops planted in this soil do not need open sky: a roof above them does not stop their growth."));
 
                 soil.ReplantChance = BindSynced(config, configSync, section, "Replant Chance (%)", soil.DefaultReplantChance,
-                    new ConfigDescription("Chance (%) that a crop grown in this soil plants itself again, in the same soil, when it is picked. 0 disables the bonus.", new AcceptableValueRange<float>(0f, PrimordialFirstGrowthBonus)));
+                    new ConfigDescription("Chance (%) that a crop grown in this soil plants itself again, in the same soil, when it is picked. 0 disables the bonus.", new AcceptableValueRange<float>(0f, 100f)));
 
                 // Old Primordial values are replaced only while both still equal the first
                 // defaults (growth 100, yield 50). If the player changed either one, both are
@@ -923,7 +923,7 @@ namespace ValheimCuisine
             if (soil.MushroomGrowthBonus.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_mushroom_growth", Percent(flatBonus + soil.MushroomGrowthBonus.Value)));
             // The yield chance is capped at 100, so only exactly 100 shows the guaranteed line,
             // with the amount alone.
-            if (soil.YieldChance.Value >= PrimordialFirstGrowthBonus) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield_guaranteed", soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
+            if (soil.YieldChance.Value >= 100f) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield_guaranteed", soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
             else if (soil.YieldChance.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield", Percent(soil.YieldChance.Value), soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
             if (soil.EitrCropYield.Value > 0) text.Append("\n").Append(Text("$piece_vc_soil_effect_eitryield", soil.EitrCropYield.Value.ToString(CultureInfo.InvariantCulture)));
             if (soil.SeedReturnChance.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_seeds", Percent(soil.SeedReturnChance.Value)));
