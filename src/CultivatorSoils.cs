@@ -163,7 +163,7 @@ namespace ValheimCuisine
                 // Rate Bonus (%)" but no "Replant Chance (%)" marks a file written before the
                 // replant option existed. The file text has to be read before the entries below
                 // are bound, because binding adds the missing keys to the file.
-                bool hadNewSetting = soil.Index == 4 && FileSectionHasKey(configText, section, "Growth Rate Bonus (%)")
+                bool writtenBeforeReplant = soil.Index == 4 && FileSectionHasKey(configText, section, "Growth Rate Bonus (%)")
                                      && !FileSectionHasKey(configText, section, "Replant Chance (%)");
 
                 soil.Enabled = BindSynced(config, configSync, section, "Enabled", true,
@@ -236,7 +236,7 @@ namespace ValheimCuisine
                 // defaults (growth 100, yield 50). If the player changed either one, both are
                 // kept. Mathf.Approximately avoids exact float comparison on values read back from
                 // text.
-                if (hadNewSetting && Mathf.Approximately(soil.GrowthBonus.Value, PrimordialFirstGrowthBonus)
+                if (writtenBeforeReplant && Mathf.Approximately(soil.GrowthBonus.Value, PrimordialFirstGrowthBonus)
                     && Mathf.Approximately(soil.YieldChance.Value, PrimordialFirstYieldChance))
                 {
                     soil.GrowthBonus.Value = soil.DefaultGrowthBonus;
@@ -479,15 +479,15 @@ namespace ValheimCuisine
             ObjectDB db = ObjectDB.instance;
             if (db == null) return null;
             GameObject cultivator = db.GetItemPrefab("Cultivator");
-            PieceTable fromItem = cultivator != null ? cultivator.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
-            if (fromItem == null)
-                fromItem = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t != null && t.name == CultivatorTableName);
-            if (fromItem != null && !_tableLogged)
+            PieceTable table = cultivator != null ? cultivator.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
+            if (table == null)
+                table = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t != null && t.name == CultivatorTableName);
+            if (table != null && !_tableLogged)
             {
                 _tableLogged = true;
-                Log($"Using piece table '{fromItem.name}' ({fromItem.m_pieces.Count} pieces)" + (fromItem.name == CultivatorTableName ? "" : ", expected '" + CultivatorTableName + "'"));
+                Log($"Using piece table '{table.name}' ({table.m_pieces.Count} pieces)" + (table.name == CultivatorTableName ? "" : ", expected '" + CultivatorTableName + "'"));
             }
-            return fromItem;
+            return table;
         }
 
         /// <summary>
