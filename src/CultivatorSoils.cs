@@ -475,7 +475,6 @@ namespace ValheimCuisine
 
         private static PieceTable GetCultivatorTable()
         {
-            //UNITY: locating the Cultivator item prefab and the piece tables
             ObjectDB db = ObjectDB.instance;
             if (db == null) return null;
             GameObject cultivator = db.GetItemPrefab("Cultivator");
@@ -497,7 +496,6 @@ namespace ValheimCuisine
         /// </summary>
         private static GameObject CloneDormant(GameObject source, string newName)
         {
-            //UNITY: Instantiate copies of the cultivate prefab
             GameObject clone = Object.Instantiate(source, _holder.transform);
             clone.name = newName;
             return clone;
@@ -656,7 +654,6 @@ namespace ValheimCuisine
 
         private static void RegisterWithScene(ZNetScene scene, GameObject prefab)
         {
-            //UNITY: inserting new prefabs in the network lookup tables
             int hash = StringExtensionMethods.GetStableHashCode(prefab.name);
             // A name already taken by the same prefab means it is registered already. A different
             // prefab under that hash is left in place, and this one is not registered.
@@ -808,7 +805,6 @@ namespace ValheimCuisine
         /// </summary>
         private static void EnableScythe(Pickable pickable, string saplingName)
         {
-            //UNITY: harvestable flag and the object layer
             if (!ScytheOriginalFlags.ContainsKey(pickable)) ScytheOriginalFlags[pickable] = pickable.m_harvestable;
             pickable.m_harvestable = true;
 
@@ -874,7 +870,6 @@ namespace ValheimCuisine
             // Any failure returns an empty array, so a partly parsed cost never reaches the piece.
             requirements = Array.Empty<Piece.Requirement>();
             problem = string.Empty;
-            //UNITY: item prefabs for the build costs
             if (ObjectDB.instance == null) { problem = "ObjectDB is not ready yet."; return false; }
             List<Piece.Requirement> list = new List<Piece.Requirement>();
             foreach (string entry in (spec ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
