@@ -69,9 +69,9 @@ internal static class CultivatorSoils_Player_PlacePiece_Patch
     static void Postfix(Player __instance, Piece piece, Vector3 pos)
     {
         if (piece == null) return;
-        var prefab = piece.gameObject.name;
+        var prefabName = piece.gameObject.name;
 
-        var soil = CultivatorSoils.GetByPrefabName(prefab);
+        var soil = CultivatorSoils.GetByPrefabName(prefabName);
         if (soil != null)
         {
             // A soil piece only lays a marker and is not handled as cultivation.
@@ -88,7 +88,7 @@ internal static class CultivatorSoils_Player_PlacePiece_Patch
         }
 
         // Cultivating over an older soil on the same spot replaces it.
-        if (CultivatorSoils.IsVanillaCultivate(prefab)) SoilMarker.RemoveCovered(pos, CultivatorSoils.SoilRadius);
+        if (CultivatorSoils.IsVanillaCultivate(prefabName)) SoilMarker.RemoveCovered(pos, CultivatorSoils.SoilRadius);
     }
 
     /// <summary>
@@ -169,17 +169,17 @@ internal static class CultivatorSoils_Player_TryPlacePiece_Patch
         var ghost = __instance.m_placementGhost;
         if (ghost == null) return true;
 
-        var prefab = piece.gameObject.name;
+        var prefabName = piece.gameObject.name;
         var position = ghost.transform.position;
 
         // When planting is allowed, vanilla decides everything else.
-        if (CultivatorSoils.CanPlantAt(position, prefab)) return true;
+        if (CultivatorSoils.CanPlantAt(position, prefabName)) return true;
 
-        var crop = CultivatorSoils.CropDisplayName(prefab);
+        var crop = CultivatorSoils.CropDisplayName(prefabName);
         var soil = CultivatorSoils.SoilAt(position);
         // The wrong-crop message is used only when a soil lies there and the crop is unrestricted.
         // Otherwise the crop needs a soil.
-        var reason = soil != null && !CultivatorSoils.IsRestricted(prefab)
+        var reason = soil != null && !CultivatorSoils.IsRestricted(prefabName)
             ? CultivatorSoils.Text("$piece_vc_soil_wrong_crop", new[] { crop, CultivatorSoils.DescribeSoil(soil) })
             : CultivatorSoils.Text("$piece_vc_soil_needs_soil", new[] { crop });
 
@@ -274,8 +274,8 @@ internal static class CultivatorSoils_Plant_TimeSincePlanted_Patch
         if (soil == null) return;
 
         // The prefab name is looked up only when the soil has a mushroom bonus.
-        var mushroom = soil.MushroomGrowthBonus.Value > 0f ? Utils.GetPrefabName(__instance.gameObject) : null;
-        __result = soil.EffectiveGrowthTime(mushroom, __result);
+        var plantName = soil.MushroomGrowthBonus.Value > 0f ? Utils.GetPrefabName(__instance.gameObject) : null;
+        __result = soil.EffectiveGrowthTime(plantName, __result);
     }
 }
 
@@ -312,15 +312,15 @@ internal static class CultivatorSoils_Plant_Grow_Patch
 
         if (zdo == null) return;
 
-        var internalIndex = zdo.GetInt(CultivatorSoils.KeySoilIndex, 0);
+        var soilIndex = zdo.GetInt(CultivatorSoils.KeySoilIndex, 0);
         // Untagged crops leave the default state, and the postfix then does nothing.
-        if (internalIndex <= 0) return;
+        if (soilIndex <= 0) return;
 
         var name = Utils.GetPrefabName(__instance.gameObject);
         var planted = zdo.GetLong(ZDOVars.s_plantTime, 0L);
         __state = new GrowState
         {
-            SoilIndex = internalIndex,
+            SoilIndex = soilIndex,
             PrefabHash = name.GetStableHashCode(),
             PlantName = name,
             RealSeconds = planted > 0L ? (ZNet.instance.GetTime() - new DateTime(planted)).TotalSeconds : -1d
@@ -383,7 +383,7 @@ internal static class CultivatorSoils_Pickable_GetHoverText_Patch
     static void Postfix(Pickable __instance, ref string __result)
     {
         if (string.IsNullOrEmpty(__result)) return;
-        if (CultivatorSoils.GetSoilOf(__instance) is not {} harvest) return;
-        __result += "\n" + CultivatorSoils.Text("$piece_vc_soil_planted_on", new[] { CultivatorSoils.DescribeSoil(harvest) });
+        if (CultivatorSoils.GetSoilOf(__instance) is not {} soil) return;
+        __result += "\n" + CultivatorSoils.Text("$piece_vc_soil_planted_on", new[] { CultivatorSoils.DescribeSoil(soil) });
     }
 }
