@@ -207,8 +207,8 @@ internal sealed class SoilMarker : MonoBehaviour
         _overlay = new GameObject("VC_SoilOverlay");
         // Kept at local zero, because the disc's vertices are relative to the marker.
         _overlay.transform.SetParent(transform, false);
-        var mesh = _overlay.AddComponent<MeshFilter>();
-        mesh.sharedMesh = BuildDiscMesh(transform.position, Radius);
+        var meshFilter = _overlay.AddComponent<MeshFilter>();
+        meshFilter.sharedMesh = BuildDiscMesh(transform.position, Radius);
         var rend = _overlay.AddComponent<MeshRenderer>();
         rend.sharedMaterial = soil.OverlayMaterial;
         rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -218,9 +218,9 @@ internal sealed class SoilMarker : MonoBehaviour
     private void DestroyOverlay()
     {
         if (_overlay == null) return;
-        var mesh = _overlay.GetComponent<MeshFilter>();
+        var meshFilter = _overlay.GetComponent<MeshFilter>();
         // Each disc mesh belongs to one overlay only, so it is freed along with it.
-        if (mesh != null && mesh.sharedMesh != null) Destroy(mesh.sharedMesh);
+        if (meshFilter != null && meshFilter.sharedMesh != null) Destroy(meshFilter.sharedMesh);
         Destroy(_overlay);
         _overlay = null;
     }
