@@ -236,7 +236,7 @@ internal sealed class SoilMarker : MonoBehaviour
     /// UVs in world metres rather than 0 to 1 over the mesh, so the soil maps at a 3 m scale
     /// and the mound's own size never changes how the texture reads.
     /// </summary>
-    private static Vector2 WorldUv(Vector3 world) => new Vector2(world.x / 3f, world.z / 3f);
+    private static Vector2 WorldUv(Vector3 world) => new Vector2(world.x / CultivatorSoils.OverlayTileMeters, world.z / CultivatorSoils.OverlayTileMeters);
 
     private static Mesh BuildDiscMesh(Vector3 center, float radius)
     {
