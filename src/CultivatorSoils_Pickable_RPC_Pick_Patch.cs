@@ -342,13 +342,13 @@ namespace ValheimCuisine
 			int freyrBonus = RollFreyrPickableBonus(sender);
 			if (freyrBonus > 0)
 			{
-				List<string> freyrPicks = pool.Where(name =>
+				List<string> freyrPool = pool.Where(name =>
 				{
 					GameObject prefab = FindItemPrefab(name);
 					return prefab != null && IsFreyrPickableItem(prefab);
 				}).ToList();
 
-				if (freyrPicks.Count == 0)
+				if (freyrPool.Count == 0)
 				{
 					// With no Freyr items in the pool no bonus is given and no text is shown. The
 					// loop below would otherwise index an empty list.
@@ -357,7 +357,7 @@ namespace ValheimCuisine
 
 				for (int i = 0; i < freyrBonus; i++)
 				{
-					string bonusItem = freyrPicks[UnityEngine.Random.Range(0, freyrPicks.Count)];
+					string bonusItem = freyrPool[UnityEngine.Random.Range(0, freyrPool.Count)];
 					drops[bonusItem] = drops.TryGetValue(bonusItem, out int amount) ? amount + 1 : 1;
 				}
 			}
