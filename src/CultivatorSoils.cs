@@ -163,7 +163,7 @@ namespace ValheimCuisine
                 // Rate Bonus (%)" but no "Replant Chance (%)" marks a file written before the
                 // replant option existed. The file text has to be read before the entries below
                 // are bound, because binding adds the missing keys to the file.
-                bool hadNewSetting = soil.Index == 4 && FileSectionHasKey(configText, section, "Growth Rate Bonus (%)")
+                bool writtenBeforeReplant = soil.Index == 4 && FileSectionHasKey(configText, section, "Growth Rate Bonus (%)")
                                      && !FileSectionHasKey(configText, section, "Replant Chance (%)");
 
                 soil.Enabled = BindSynced(config, configSync, section, "Enabled", true,
@@ -230,13 +230,13 @@ namespace ValheimCuisine
                     new ConfigDescription("If true, crops planted in this soil do not need open sky: a roof above them does not stop their growth."));
 
                 soil.ReplantChance = BindSynced(config, configSync, section, "Replant Chance (%)", soil.DefaultReplantChance,
-                    new ConfigDescription("Chance (%) that a crop grown in this soil plants itself again, in the same soil, when it is picked. 0 disables the bonus.", new AcceptableValueRange<float>(0f, PrimordialFirstGrowthBonus)));
+                    new ConfigDescription("Chance (%) that a crop grown in this soil plants itself again, in the same soil, when it is picked. 0 disables the bonus.", new AcceptableValueRange<float>(0f, 100f)));
 
                 // Old Primordial values are replaced only while both still equal the first
                 // defaults (growth 100, yield 50). If the player changed either one, both are
                 // kept. Mathf.Approximately avoids exact float comparison on values read back from
                 // text.
-                if (hadNewSetting && Mathf.Approximately(soil.GrowthBonus.Value, PrimordialFirstGrowthBonus)
+                if (writtenBeforeReplant && Mathf.Approximately(soil.GrowthBonus.Value, PrimordialFirstGrowthBonus)
                     && Mathf.Approximately(soil.YieldChance.Value, PrimordialFirstYieldChance))
                 {
                     soil.GrowthBonus.Value = soil.DefaultGrowthBonus;
@@ -475,19 +475,18 @@ namespace ValheimCuisine
 
         private static PieceTable GetCultivatorTable()
         {
-            //UNITY: locating the Cultivator item prefab and the piece tables
             ObjectDB db = ObjectDB.instance;
             if (db == null) return null;
             GameObject cultivator = db.GetItemPrefab("Cultivator");
-            PieceTable fromItem = cultivator != null ? cultivator.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
-            if (fromItem == null)
-                fromItem = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t != null && t.name == CultivatorTableName);
-            if (fromItem != null && !_tableLogged)
+            PieceTable table = cultivator != null ? cultivator.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
+            if (table == null)
+                table = Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t != null && t.name == CultivatorTableName);
+            if (table != null && !_tableLogged)
             {
                 _tableLogged = true;
-                Log($"Using piece table '{fromItem.name}' ({fromItem.m_pieces.Count} pieces)" + (fromItem.name == CultivatorTableName ? "" : ", expected '" + CultivatorTableName + "'"));
+                Log($"Using piece table '{table.name}' ({table.m_pieces.Count} pieces)" + (table.name == CultivatorTableName ? "" : ", expected '" + CultivatorTableName + "'"));
             }
-            return fromItem;
+            return table;
         }
 
         /// <summary>
@@ -497,7 +496,6 @@ namespace ValheimCuisine
         /// </summary>
         private static GameObject CloneDormant(GameObject source, string newName)
         {
-            //UNITY: Instantiate copies of the cultivate prefab
             GameObject clone = Object.Instantiate(source, _holder.transform);
             clone.name = newName;
             return clone;
@@ -656,7 +654,6 @@ namespace ValheimCuisine
 
         private static void RegisterWithScene(ZNetScene scene, GameObject prefab)
         {
-            //UNITY: inserting new prefabs in the network lookup tables
             int hash = StringExtensionMethods.GetStableHashCode(prefab.name);
             // A name already taken by the same prefab means it is registered already. A different
             // prefab under that hash is left in place, and this one is not registered.
@@ -808,7 +805,6 @@ namespace ValheimCuisine
         /// </summary>
         private static void EnableScythe(Pickable pickable, string saplingName)
         {
-            //UNITY: harvestable flag and the object layer
             if (!ScytheOriginalFlags.ContainsKey(pickable)) ScytheOriginalFlags[pickable] = pickable.m_harvestable;
             pickable.m_harvestable = true;
 
@@ -874,7 +870,6 @@ namespace ValheimCuisine
             // Any failure returns an empty array, so a partly parsed cost never reaches the piece.
             requirements = Array.Empty<Piece.Requirement>();
             problem = string.Empty;
-            //UNITY: item prefabs for the build costs
             if (ObjectDB.instance == null) { problem = "ObjectDB is not ready yet."; return false; }
             List<Piece.Requirement> list = new List<Piece.Requirement>();
             foreach (string entry in (spec ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -923,7 +918,7 @@ namespace ValheimCuisine
             if (soil.MushroomGrowthBonus.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_mushroom_growth", Percent(flatBonus + soil.MushroomGrowthBonus.Value)));
             // The yield chance is capped at 100, so only exactly 100 shows the guaranteed line,
             // with the amount alone.
-            if (soil.YieldChance.Value >= PrimordialFirstGrowthBonus) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield_guaranteed", soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
+            if (soil.YieldChance.Value >= 100f) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield_guaranteed", soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
             else if (soil.YieldChance.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_yield", Percent(soil.YieldChance.Value), soil.YieldAmount.Value.ToString(CultureInfo.InvariantCulture)));
             if (soil.EitrCropYield.Value > 0) text.Append("\n").Append(Text("$piece_vc_soil_effect_eitryield", soil.EitrCropYield.Value.ToString(CultureInfo.InvariantCulture)));
             if (soil.SeedReturnChance.Value > 0f) text.Append("\n").Append(Text("$piece_vc_soil_effect_seeds", Percent(soil.SeedReturnChance.Value)));
