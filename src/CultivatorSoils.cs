@@ -152,7 +152,7 @@ namespace ValheimCuisine
             // and its old defaults replaced.
             string configText = string.Empty;
             // If the file cannot be read, the text stays empty, no section is found and the
-            // Primordial check above is skipped.
+            // Primordial check below is skipped.
             try { if (System.IO.File.Exists(config.ConfigFilePath)) configText = System.IO.File.ReadAllText(config.ConfigFilePath); }
             catch (Exception ex) { Warn("Could not read the config file to check for older soil settings: " + ex.Message); }
 

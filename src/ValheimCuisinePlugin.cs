@@ -431,18 +431,18 @@ namespace ValheimCuisine
         // ═══════════════════════════════════════════════════════════════
         // GRIMPY'S COPPER TRADER CONFIGURATION
         // ═══════════════════════════════════════════════════════════════
-        public static ConfigEntry<float> GrimpyBoxConversionTime;        // Time to convert 20 copper to box
-        public static ConfigEntry<string> GrimpyBoxConversionItems;      // Items Grimpy converts (format: "Input:Output,Input:Output")
+        public static ConfigEntry<float> GrimpyBoxConversionTime;        // Seconds between two conversions
+        public static ConfigEntry<string> GrimpyBoxConversionItems;      // Items Grimpy converts (format: "Item:Required:Produced,Item:Required:Produced")
         
         private static Dictionary<string, GrimpyBoxConversionData> grimpyBoxConversionDict;
 
         // ═══════════════════════════════════════════════════════════════
         // FREYDIS GREYDWARF PICKABLES CONFIGURATION
         // ═══════════════════════════════════════════════════════════════
-        public static ConfigEntry<float> FreydisCooldownTime;            // Cooldown between pickable uses (default 30 seconds)
-        public static ConfigEntry<int> FreydisMaxStoredCollections;      // Maximum stored collections (default 25)
-        public static ConfigEntry<float> FreydisDoubleDropChance;        // Chance for double drops (default 15% = 0.15f)
-        public static ConfigEntry<float> FreydisTripleDropChance;        // Chance for triple drops (default 5% = 0.05f)
+        public static ConfigEntry<float> FreydisCooldownTime;            // Cooldown between pickable uses (default 60 seconds)
+        public static ConfigEntry<int> FreydisMaxStoredCollections;      // Maximum stored collections (default 5)
+        public static ConfigEntry<float> FreydisDoubleDropChance;        // Chance for double drops (default 15, in percent)
+        public static ConfigEntry<float> FreydisTripleDropChance;        // Chance for triple drops (default 5, in percent)
         public static ConfigEntry<string> FreydisDropTable;              // Drop table for normal Greydwarf pickables
         public static ConfigEntry<string> FreydisDeepNorthDropTable;     // Drop table for DeepNorth Greydwarf pickables
 
